@@ -1,0 +1,807 @@
+using System;
+using Microsoft.SqlServer.Management.Common;
+using System.Runtime.InteropServices;
+using Microsoft.SqlServer.Management.Smo;
+using Microsoft.SqlServer.Replication;
+using System.Data;
+
+namespace pelsaDexManaged
+{
+	public class scManagedReplication : IDisposable
+	{
+		/// <summary>
+		/// This flag is static, so the one-time mismatch report is shared by all instances in the
+		/// process.
+		/// </summary>
+		private static bool countMismatchReported;
+
+		private int DBSERVERNAME_LENGTH;
+
+		private int MAX_SERVER_NAME_LENGTH;
+
+		private int MAX_DSN_LENGTH;
+
+		private int MAX_PWD_LENGTH;
+
+		private int MAX_UID_LENGTH;
+
+		private string PUBLICATION_NAME_POSTFIX;
+
+		private string PUBLICATION_DB_NAME_G2;
+
+		private string PUBLICATION_DB_NAME;
+
+		private string SUBSCRIPTION_DB_NAME;
+
+		private string SCHEMAOWNER;
+
+		private string DISTRIBUTIONDATABASENAME;
+
+		private string OLD_DISTRIBUTIONDATABASENAME;
+
+		private ServerConnection publisherConn;
+
+		private ServerConnection slaveServerConn;
+
+		private ReplicationServer distributor;
+
+		private ReplicationDatabase publicationDb;
+
+		private TransPublication publication;
+
+		private TransSubscription subscription;
+
+		private DistributionDatabase distributionDB;
+
+		private DistributionPublisher publisher;
+
+		private PublisherMonitor publisherMonitor;
+
+		private TransArticle article;
+
+		private SnapshotGenerationAgent agent;
+
+		/// <summary>
+		/// Joins the prefix, the exception message and the messages of every nested inner exception
+		/// except the first inner one, with no separators.
+		/// </summary>
+		private string BuildExceptionString(Exception ex, string msgStr)
+		{
+			string text = null;
+			Exception ex2 = null;
+			text = msgStr;
+			string text2 = text;
+			text = text2 + ex.Message;
+			ex2 = ex.InnerException;
+			if (ex2 != null)
+			{
+				while (object.ReferenceEquals(ex2.InnerException, null) != true)
+				{
+					string text3 = text;
+					text = text3 + ex2.InnerException.Message;
+					ex2 = ex2.InnerException;
+				}
+			}
+			string result = text;
+			return result;
+		}
+
+		private string BuildExceptionString(SmoException ex, string msgStr)
+		{
+			string text = null;
+			Exception ex2 = null;
+			text = msgStr;
+			string text2 = text;
+			text = text2 + ex.Message;
+			ex2 = ex.InnerException;
+			if (ex2 != null)
+			{
+				while (object.ReferenceEquals(ex2.InnerException, null) != true)
+				{
+					string text3 = text;
+					text = text3 + ex2.InnerException.Message;
+					ex2 = ex2.InnerException;
+				}
+			}
+			string result = text;
+			return result;
+		}
+
+		public scManagedReplication()
+		{
+			DBSERVERNAME_LENGTH = 255;
+			MAX_SERVER_NAME_LENGTH = DBSERVERNAME_LENGTH + 1;
+			MAX_DSN_LENGTH = 50 + 1;
+			MAX_PWD_LENGTH = 50 + 1;
+			MAX_UID_LENGTH = 50 + 1;
+			PUBLICATION_NAME_POSTFIX = "Trans";
+			PUBLICATION_DB_NAME_G2 = "sccore";
+			// This gives "sccoreTrans", the publication name that the status monitor looks up.
+			PUBLICATION_DB_NAME = PUBLICATION_DB_NAME_G2 + PUBLICATION_NAME_POSTFIX;
+			SUBSCRIPTION_DB_NAME = "sccore";
+			SCHEMAOWNER = "dbo";
+			OLD_DISTRIBUTIONDATABASENAME = "distribution";
+			DISTRIBUTIONDATABASENAME = "SCDistribution";
+			publisherConn = null;
+			distributor = null;
+			publicationDb = null;
+			publication = null;
+			subscription = null;
+			distributionDB = null;
+			publisher = null;
+			publisherMonitor = null;
+			article = null;
+			agent = null;
+		}
+
+		private void ReleaseResources()
+		{
+		}
+
+		/// <summary>
+		/// Removes the push subscription of the given subscriber from the publication
+		/// "&lt;db&gt;Trans" on the master server. Returns null on success, or an error text with
+		/// *error set to -1 (SMO) or -2 (other).
+		/// </summary>
+		public unsafe string DeleteSubscription([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* pwzDBName, char* szMasterServerName, char* szSubscriptionName, int* error)
+		{
+			bool flag = bUseWindowsAuthenticationMaster;
+			string text = null;
+			text = new string(szDatabaseUIDMaster);
+			string text2 = null;
+			text2 = new string(szDatabasePWDMaster);
+			string text3 = null;
+			text3 = new string(pwzDBName);
+			string text4 = null;
+			text4 = new string(szMasterServerName);
+			string text5 = null;
+			text5 = new string(szSubscriptionName);
+			string text6 = null;
+			text6 = text3 + PUBLICATION_NAME_POSTFIX;
+			string result = null;
+			string text7 = null;
+			TransSubscription transSubscription = null;
+			SmoException ex = null;
+			Exception ex2 = null;
+			*error = 0;
+			try
+			{
+				// A single trailing newline is removed from the subscriber name, as produced by
+				// the newline-separated list from GetSubscriptionList. A newline anywhere else
+				// leaves the name unchanged.
+				int num = text5.IndexOf("\n");
+				int length = text5.Length;
+				if (num == length - 1)
+				{
+					text5 = text5.Substring(0, length - 1);
+				}
+				publisherConn = new ServerConnection(text4);
+				if (publisherConn == null)
+				{
+					object[] args = checked(new object[0]);
+					throw new Exception(string.Format("Could not create ServerConnection object", args));
+				}
+				if (flag)
+				{
+					publisherConn.LoginSecure = true;
+				}
+				else
+				{
+					publisherConn.LoginSecure = false;
+					publisherConn.Login = text;
+					publisherConn.Password = text2;
+				}
+				if (!publisherConn.IsOpen)
+				{
+					publisherConn.Connect();
+				}
+				transSubscription = new TransSubscription();
+				if (transSubscription == null)
+				{
+					object[] args2 = checked(new object[0]);
+					throw new Exception(string.Format("Could not create TransSubscription object", args2));
+				}
+				transSubscription.ConnectionContext = publisherConn;
+				transSubscription.SubscriberName = text5;
+				transSubscription.PublicationName = text6;
+				transSubscription.SubscriptionDBName = SUBSCRIPTION_DB_NAME;
+				transSubscription.DatabaseName = text3;
+				// Remove runs only if the subscription exists on the publisher. A missing
+				// subscription is reported as a general error (-2), not treated as success.
+				if (transSubscription.IsExistingObject)
+				{
+					transSubscription.Remove();
+				}
+				else
+				{
+					object[] array = new object[7];
+					array[0] = text6;
+					array[1] = text5;
+					array[2] = text4;
+					array[3] = text5;
+					array[4] = text6;
+					array[5] = SUBSCRIPTION_DB_NAME;
+					array[6] = text3;
+					throw new Exception(string.Format("The subscription to {0} does not exist on {1} - m_szMasterServerName = {2} - m_szSubscriptionName = {3} - m_szPublicationName = {4} - SUBSCRIPTION_DB_NAME = {5} - m_szDBName = {6}", array));
+				}
+			}
+			catch (SmoException ex3)
+			{
+				ex = ex3;
+				text7 = "SMO Exception from pelsaDexManaged::scManagedReplication::DeleteSubscription() : ";
+				result = BuildExceptionString(ex, text7);
+				*error = -1;
+			}
+			catch (Exception ex4)
+			{
+				ex2 = ex4;
+				text7 = "General Exception from pelsaDexManaged::scManagedReplication::DeleteSubscription() : ";
+				result = BuildExceptionString(ex2, text7);
+				*error = -2;
+			}
+			finally
+			{
+				// The shared publisherConn field is disconnected even when Connect was never
+				// reached or failed.
+				if (publisherConn != null)
+				{
+					publisherConn.Disconnect();
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Runs sp_subscription_cleanup on the subscriber server (szMasterServerName) for the
+		/// publisher whose name is read from a connection to szSubscriptionName. The roles of the
+		/// two names are swapped compared with DeleteSubscription.
+		/// </summary>
+		public unsafe string CleanupSubscription([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* pwzDBName, char* szMasterServerName, char* szSubscriptionName, int* error)
+		{
+			bool flag = bUseWindowsAuthenticationMaster;
+			string text = null;
+			text = new string(szDatabaseUIDMaster);
+			string text2 = null;
+			text2 = new string(szDatabasePWDMaster);
+			string text3 = null;
+			text3 = new string(pwzDBName);
+			string text4 = null;
+			text4 = new string(szMasterServerName);
+			string text5 = null;
+			text5 = new string(szSubscriptionName);
+			string text6 = null;
+			text6 = text3 + PUBLICATION_NAME_POSTFIX;
+			string text7 = "";
+			string result = null;
+			Server server = null;
+			string text8 = null;
+			Server server2 = null;
+			SmoException ex = null;
+			Exception ex2 = null;
+			*error = 0;
+			try
+			{
+				// This connection gets no login settings, so it uses the ServerConnection default
+				// authentication whatever the flag says.
+				publisherConn = new ServerConnection(text5);
+				if (publisherConn == null)
+				{
+					object[] args = checked(new object[0]);
+					throw new Exception(string.Format("Could not create Master Server Connection object", args));
+				}
+				server = new Server(publisherConn);
+				if (server == null)
+				{
+					object[] args2 = checked(new object[0]);
+					throw new Exception(string.Format("Could not create Server object", args2));
+				}
+				// The publisher name is NetName, plus \InstanceName for a named instance, because
+				// this is the form sp_subscription_cleanup is given here.
+				text7 = server.NetName;
+				if (!string.IsNullOrEmpty(server.InstanceName))
+				{
+					text7 += "\\";
+					text7 += server.InstanceName;
+				}
+				slaveServerConn = new ServerConnection(text4);
+				if (slaveServerConn == null)
+				{
+					object[] args3 = checked(new object[0]);
+					throw new Exception(string.Format("Could not create Slave Server Connection object", args3));
+				}
+				if (flag)
+				{
+					slaveServerConn.LoginSecure = true;
+				}
+				else
+				{
+					slaveServerConn.LoginSecure = false;
+					slaveServerConn.Login = text;
+					slaveServerConn.Password = text2;
+				}
+				if (!slaveServerConn.IsOpen)
+				{
+					slaveServerConn.Connect();
+				}
+				server2 = new Server(slaveServerConn);
+				if (server2 == null)
+				{
+					object[] args4 = checked(new object[0]);
+					throw new Exception(string.Format("Could not create Slave Server object", args4));
+				}
+				text8 = "use sccore";
+				server2.ConnectionContext.ExecuteNonQuery(text8);
+				// Single quotes in the server name are doubled so the name stays one string
+				// literal in the statement.
+				text8 = "exec sp_subscription_cleanup '" + (text7 ?? string.Empty).Replace("'", "''");
+				text8 += "', 'sccore', 'sccoreTrans'";
+				server2.ConnectionContext.ExecuteNonQuery(text8);
+				text8 = "go";
+				server2.ConnectionContext.ExecuteNonQuery(text8);
+			}
+			catch (SmoException ex3)
+			{
+				ex = ex3;
+				text8 = "SMO Exception from pelsaDexManaged::scManagedReplication::CleanupSubscription() : ";
+				result = BuildExceptionString(ex, text8);
+				*error = -1;
+			}
+			catch (Exception ex4)
+			{
+				ex2 = ex4;
+				text8 = "General Exception from pelsaDexManaged::scManagedReplication::CleanupSubscription() : ";
+				result = BuildExceptionString(ex2, text8);
+				*error = -2;
+			}
+			finally
+			{
+				if (slaveServerConn != null)
+				{
+					slaveServerConn.Disconnect();
+				}
+				if (publisherConn != null)
+				{
+					publisherConn.Disconnect();
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Returns the subscriber names of the publication "&lt;db&gt;Trans" in database sccore,
+		/// each followed by "\n", and sets *nListCount. On failure both *nListCount and
+		/// *pBufferLength are set to -1 (SMO) or -2 (other). On success *pBufferLength is left
+		/// unchanged.
+		/// </summary>
+		public unsafe string GetSubscriptionList([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthentication, char* szDatabaseUID, char* szDatabasePWD, char* szMasterServerName, char* pwzDBName, int* pBufferLength, int* nListCount)
+		{
+			bool bWindowsAuth = bUseWindowsAuthentication;
+			string text = null;
+			text = new string(szMasterServerName);
+			string text2 = null;
+			text2 = new string(szDatabaseUID);
+			string password = null;
+			password = new string(szDatabasePWD);
+			string text3 = null;
+			text3 = new string(pwzDBName);
+			string text4 = null;
+			text4 = text3 + PUBLICATION_NAME_POSTFIX;
+			string result = null;
+			string text5 = null;
+			*nListCount = 0;
+			try
+			{
+				publisherConn = new ServerConnection(text);
+				if (publisherConn == null)
+				{
+					object[] args = checked(new object[0]);
+					throw new Exception(string.Format("Could not create ServerConnection object", args));
+				}
+				bool flag = true;
+				if (bWindowsAuth == flag)
+				{
+					publisherConn.LoginSecure = true;
+				}
+				else
+				{
+					publisherConn.LoginSecure = false;
+					publisherConn.Login = text2;
+					publisherConn.Password = password;
+				}
+				publisherConn.Connect();
+				publication = new TransPublication();
+				if (publication == null)
+				{
+					object[] args2 = checked(new object[0]);
+					throw new Exception(string.Format("Could not create TransPublication object", args2));
+				}
+				publication.Name = text4;
+				publication.DatabaseName = PUBLICATION_DB_NAME_G2;
+				publication.ConnectionContext = publisherConn;
+				if (publication.IsExistingObject)
+				{
+					foreach (TransSubscription transSubscription in publication.EnumSubscriptions())
+					{
+						string subscriberName;
+						subscriberName = transSubscription.SubscriberName;
+						// The result of Replace is discarded, so backslashes in instance names
+						// reach the output unchanged.
+						subscriberName.Replace("\\", "\\\\");
+						result = result + subscriberName;
+						result = result + "\n";
+						*nListCount = *nListCount + 1;
+					}
+				}
+				// A publication with no subscriptions, or one that does not exist, is reported as
+				// a general error (-2) instead of an empty list.
+				if (*nListCount == 0)
+				{
+					throw new Exception(string.Format("GetSubscriptionList(): There are no subscriptions in the publication '{0}' on {1}.", text4, text));
+				}
+			}
+			catch (SmoException ex)
+			{
+				SmoException ex2 = ex;
+				text5 = "SMO Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionList() : ";
+				result = BuildExceptionString(ex2, text5);
+				*pBufferLength = -1;
+				*nListCount = -1;
+			}
+			catch (Exception ex3)
+			{
+				Exception ex4 = ex3;
+				text5 = "General Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionList() : ";
+				result = BuildExceptionString(ex4, text5);
+				*pBufferLength = -2;
+				*nListCount = -2;
+			}
+			finally
+			{
+				if (publisherConn != null)
+				{
+					publisherConn.Disconnect();
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Fills statusrecord with monitor rows for the publication on the master server. Returns
+		/// null on success, or an error text with *errorvalue set to -1 (application), -2 (SMO) or
+		/// -3 (other).
+		/// </summary>
+		public unsafe string GetSubscriptionStatus([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* szMasterServerName, char* szSlaveServerName, ref SSubscriptionStatusRecord2[] statusrecord, int* elemcount, int* errorvalue)
+		{
+			bool bWindowsAuthMaster = bUseWindowsAuthenticationMaster;
+			string text = null;
+			text = new string(szDatabaseUIDMaster);
+			string text2 = null;
+			text2 = new string(szDatabasePWDMaster);
+			string text3 = null;
+			text3 = new string(szMasterServerName);
+			string text4 = null;
+			string text5 = null;
+			text5 = new string(szSlaveServerName);
+			string text6 = null;
+			string text7 = "";
+			ServerConnection serverConnection = null;
+			PublicationMonitor publicationMonitor = null;
+			Server server = null;
+			string text8 = null;
+			DataSet dataSet = null;
+			int num = 0;
+			ApplicationException ex = null;
+			SmoException ex2 = null;
+			Exception ex3 = null;
+			*errorvalue = 0;
+			try
+			{
+				if (string.IsNullOrEmpty(text3))
+				{
+					object[] args = checked(new object[0]);
+					throw new Exception(string.Format("Master Server name is empty !", args));
+				}
+				// *elemcount is the capacity of statusrecord on entry and the number of
+				// subscriptions found on exit. Zero or a negative value is rejected before any
+				// connection is made.
+				if (*elemcount <= 0)
+				{
+					object[] args2 = checked(new object[0]);
+					throw new Exception(string.Format("Elemcount cannot be equal or less than 0.", args2));
+				}
+				// A subscriber name filter is only allowed when one record is requested, because
+				// the filtered match is always written to slot 0.
+				if (*elemcount > 1 && !string.IsNullOrEmpty(text5))
+				{
+					throw new Exception(string.Format("Elemcount cannot be greater than 1 and slave server name is not null ({0})", text3));
+				}
+				serverConnection = new ServerConnection(text3);
+				if (serverConnection == null)
+				{
+					object[] args3 = checked(new object[0]);
+					throw new Exception(string.Format("Could not create Server Connection object", args3));
+				}
+				if (bWindowsAuthMaster == true)
+				{
+					serverConnection.LoginSecure = true;
+				}
+				else
+				{
+					serverConnection.LoginSecure = false;
+					serverConnection.Login = text;
+					serverConnection.Password = text2;
+				}
+				serverConnection.Connect();
+				server = new Server(serverConnection);
+				if (server == null)
+				{
+					object[] args4 = checked(new object[0]);
+					throw new Exception(string.Format("Could not create Server object", args4));
+				}
+				// The publisher name passed to the monitor is built as NetName or
+				// NetName\InstanceName, so a named instance is matched as well as a default one.
+				text4 = server.NetName;
+				if (!string.IsNullOrEmpty(server.InstanceName))
+				{
+					text4 += "\\";
+					text4 += server.InstanceName;
+				}
+				// The standard distribution database name is tried first and SCDistribution
+				// second. Whichever one loads its properties names the distributor that the
+				// publication monitor reads. If neither exists, an ApplicationException is thrown,
+				// which maps to error -1.
+				distributionDB = new DistributionDatabase(OLD_DISTRIBUTIONDATABASENAME, serverConnection);
+				if (distributionDB == null)
+				{
+					throw new Exception(string.Format("Could not create DistributionDatabase object(%s)", OLD_DISTRIBUTIONDATABASENAME));
+				}
+				if (distributionDB.LoadProperties())
+				{
+					text7 = OLD_DISTRIBUTIONDATABASENAME;
+					distributionDB = null;
+				}
+				else
+				{
+					distributionDB = new DistributionDatabase(DISTRIBUTIONDATABASENAME, serverConnection);
+					if (distributionDB == null)
+					{
+						throw new Exception(string.Format("Could not create DistributionDatabase object (%s)", DISTRIBUTIONDATABASENAME));
+					}
+					if (distributionDB.LoadProperties())
+					{
+						text7 = DISTRIBUTIONDATABASENAME;
+						distributionDB = null;
+					}
+					else
+					{
+						throw new ApplicationException(string.Format("The distribution database '{0}' or '{1}' does not exist.", OLD_DISTRIBUTIONDATABASENAME, DISTRIBUTIONDATABASENAME));
+					}
+				}
+				publicationMonitor = new PublicationMonitor(PUBLICATION_DB_NAME, text7, text4, PUBLICATION_DB_NAME_G2, serverConnection);
+				if (publicationMonitor == null || !publicationMonitor.LoadProperties())
+				{
+					throw new Exception(string.Format("The Publisher Name '{0}' was not defined correctly or the publication does not exist.", text3));
+				}
+				dataSet = publicationMonitor.EnumSubscriptions2(SubscriptionResultOption.AllSubscriptions);
+				num = 0;
+				foreach (DataTable dataTable in dataSet.Tables)
+				{
+					foreach (DataRow dataRow in dataTable.Rows)
+					{
+						// Once the caller's capacity is reached, rows are still counted but not
+						// written, so the final count shows how many rows really exist even though
+						// the array holds at most *elemcount entries.
+						if (num >= *elemcount)
+						{
+							num++;
+							continue;
+						}
+						// The subscriber filter applies only when exactly one record is requested.
+						// Rows for other subscribers are skipped without advancing num, so the
+						// single slot is filled by the first matching row, compared without regard
+						// to case.
+						if (*elemcount == 1)
+						{
+							if (!string.IsNullOrEmpty(text5))
+							{
+								string subscriberName = (string)dataRow[2];
+								if (string.Compare(text5, subscriberName, true) != 0)
+								{
+									continue;
+								}
+							}
+						}
+						statusrecord[num].status = (int)dataRow[0];
+						statusrecord[num].warning = (int)dataRow[1];
+						statusrecord[num].subscriber = (string)dataRow[2];
+						statusrecord[num].subscriber_db = (string)dataRow[3];
+						statusrecord[num].publication = (string)dataRow[5];
+						statusrecord[num].publication_type = (int)dataRow[6];
+						statusrecord[num].subtype = (int)dataRow[7];
+						// Latency can be DBNull. In that case the record keeps its previous
+						// latency value instead of being cleared.
+						if (dataRow[8] != null && dataRow[8] != DBNull.Value)
+						{
+							statusrecord[num].latency = (int)dataRow[8];
+						}
+						statusrecord[num].latencythreshold = (int)dataRow[9];
+						// Publication type 2 rows carry the agent-not-running and merge agent
+						// columns. For other types those fields of the record keep whatever the
+						// caller's array already held.
+						if (statusrecord[num].publication_type == 2)
+						{
+							statusrecord[num].agentnotrunning = (int)dataRow[10];
+							statusrecord[num].agentnotrunningthreshold = (int)dataRow[11];
+						}
+						statusrecord[num].timetoexpiration = (int)dataRow[12];
+						statusrecord[num].expirationthreshold = (int)dataRow[13];
+						statusrecord[num].last_distsync = (DateTime)dataRow[14];
+						statusrecord[num].distribution_agentname = (string)dataRow[15];
+						if (statusrecord[num].publication_type == 2)
+						{
+							statusrecord[num].mergeagentname = (string)dataRow[16];
+							statusrecord[num].mergesubscriptionfriendlyname = (string)dataRow[17];
+							statusrecord[num].mergeagentlocation = (string)dataRow[18];
+							statusrecord[num].mergeconnectiontype = (int)dataRow[19];
+							statusrecord[num].mergePerformance = (int)dataRow[20];
+							statusrecord[num].mergerunspeed = (float)dataRow[21];
+							statusrecord[num].mergerunduration = (int)dataRow[22];
+						}
+						statusrecord[num].monitorranking = (int)dataRow[23];
+						// This 16-byte buffer is replaced at once by the array read from the row,
+						// so the record ends up holding the row's byte array whatever its length.
+						statusrecord[num].distributionagentjobid = new byte[16];
+						statusrecord[num].distributionagentjobid = (byte[])dataRow[24];
+						if (statusrecord[num].publication_type == 2)
+						{
+							statusrecord[num].mergeagentjobid = new byte[16];
+							statusrecord[num].mergeagentjobid = (byte[])dataRow[25];
+						}
+						statusrecord[num].distributionagentid = (int)dataRow[26];
+						statusrecord[num].distributionagentprofileid = (int)dataRow[27];
+						if (statusrecord[num].publication_type == 2)
+						{
+							statusrecord[num].mergeagentid = (int)dataRow[28];
+							statusrecord[num].mergeagentprofileid = (int)dataRow[29];
+						}
+						num++;
+					}
+				}
+				// When the number of rows read differs from the requested count, *elemcount is set
+				// to the real count. The exception is raised only on the first mismatch after a
+				// matching call, and later mismatches only update the count until a matching call
+				// resets the flag.
+				if (num != *elemcount)
+				{
+					if (!countMismatchReported)
+					{
+						int num2 = *elemcount;
+						*elemcount = num;
+						countMismatchReported = true;
+						throw new Exception(string.Format("No. of registered replication(s) in FenreVo DB ({0}) does not match the actual count af Subscriptions ({1}) to the Publication: 'sccoreTrans'", num2, num));
+					}
+					*elemcount = num;
+				}
+				else
+				{
+					countMismatchReported = false;
+					*elemcount = num;
+				}
+			}
+			catch (ApplicationException ex4)
+			{
+				ex = ex4;
+				text8 = "Application Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
+				text6 = BuildExceptionString(ex, text8);
+				*errorvalue = -1;
+			}
+			catch (SmoException ex5)
+			{
+				ex2 = ex5;
+				text8 = "SMO Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
+				text6 = BuildExceptionString(ex2, text8);
+				*errorvalue = -2;
+			}
+			catch (Exception ex6)
+			{
+				ex3 = ex6;
+				text8 = "General Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
+				text6 = BuildExceptionString(ex3, text8);
+				*errorvalue = -3;
+			}
+			finally
+			{
+				if (serverConnection != null)
+				{
+					serverConnection.Disconnect();
+				}
+			}
+			return text6;
+		}
+
+		/// <summary>
+		/// Returns null for a null or empty message. Otherwise it returns a terminated UTF-16 copy
+		/// in AllocHGlobal memory, which the caller owns and must release with FreeHGlobal.
+		/// </summary>
+		public unsafe char* ConvertToUnmanagedString(string msg)
+		{
+			char* ptr = null;
+			uint num = 0u;
+			char* result;
+			if (string.IsNullOrEmpty(msg))
+			{
+				result = null;
+			}
+			else
+			{
+				IntPtr intPtr = Marshal.StringToHGlobalUni(msg);
+				char* uniString = (char*)intPtr.ToPointer();
+				uint stringLength = 0u;
+				while (uniString[stringLength] != '\0')
+				{
+					stringLength++;
+				}
+				// The buffer size is the character count times 2 plus 2 for the terminator, and
+				// then doubled. For 10 characters that gives 22, allocated as 44 bytes. A size
+				// above int.MaxValue is capped at uint.MaxValue before allocation.
+				num = stringLength * 2u + 2u;
+				uint num2;
+				if (num <= 2147483647u)
+				{
+					num2 = num * 2u;
+				}
+				else
+				{
+					num2 = uint.MaxValue;
+				}
+				ptr = (char*)Marshal.AllocHGlobal(new IntPtr((long)num2)).ToPointer();
+				// The loop uses <= so the terminating zero is copied too.
+				for (uint i = 0u; i <= stringLength; i++)
+				{
+					ptr[i] = uniString[i];
+				}
+				Marshal.FreeHGlobal(intPtr);
+				result = ptr;
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The connection arguments are read into strings, but no connection is made and null is
+		/// always returned with *errorvalue left unchanged. The slave logon argument is not read.
+		/// </summary>
+		public unsafe string TestReplicationConnection([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* szMasterServerName, [MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationSlave, char* szSlaveServerName, char* szSlaveServerLogon, char* szSlaveServerPassword, int* errorvalue)
+		{
+			bool flag = bUseWindowsAuthenticationMaster;
+			string text = null;
+			text = new string(szDatabaseUIDMaster);
+			string text2 = null;
+			text2 = new string(szDatabasePWDMaster);
+			string text3 = null;
+			text3 = new string(szMasterServerName);
+			bool flag2 = bUseWindowsAuthenticationSlave;
+			string text5 = null;
+			text5 = new string(szSlaveServerName);
+			string text6 = null;
+			text6 = new string(szSlaveServerName);
+			string text7 = null;
+			text7 = new string(szSlaveServerPassword);
+			string result = null;
+			return result;
+		}
+
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		{
+			if (disposing)
+			{
+				ReleaseResources();
+			}
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+}
