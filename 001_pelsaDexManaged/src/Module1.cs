@@ -9,19 +9,22 @@ using System.Security;
 /// </summary>
 internal class Module1 {
     [System.Runtime.InteropServices.DllImport("msvcrt.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int wcscpy_s(char* p0, uint p1, char* p2);
 
-    [System.Runtime.InteropServices.DllImport("", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [System.Runtime.InteropServices.DllImport("pelsaDexUnManaged.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* AllocateNativeBuffer(uint p0);
 
     [System.Runtime.InteropServices.DllImport("msvcrt.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe uint wcslen(char* p0);
+
+    /// <summary>
+    /// Set once a count mismatch in GetSubscriptionStatus has been reported, so later mismatches
+    /// only update the count. It is kept across calls and cleared by a call whose count matches.
+    /// </summary>
+    internal static bool verifyReg;
 
     /// <summary>
     /// Hands back the same pointer. CSCReplication carries no managed state here, so there is
@@ -189,14 +192,13 @@ internal class Module1 {
                         if (iElem >= numElems) {
                             break;
                         }
-                        // Each native record is 20 bytes. The subscriber string pointer sits at
-                        // offset 0, and status, warning and latency are ints at offsets 4, 8 and
-                        // 12.
-                        byte* record = (byte*)statusrecord + iElem * 20;
-                        *(int*)(record + 4) = convertList[iElem].status;
-                        *(int*)(record + 8) = convertList[iElem].warning;
-                        *(int*)(record + 12) = convertList[iElem].latency;
-                        *(char**)record = replObject.ConvertToUnmanagedString(convertList[iElem].subscriber);
+                        // Each native record is a _statusRecord: the subscriber string pointer,
+                        // then status, warning and latency, at the offsets that the platform's
+                        // pointer size gives them.
+                        statusrecord[iElem].status = convertList[iElem].status;
+                        statusrecord[iElem].warning = convertList[iElem].warning;
+                        statusrecord[iElem].latency = convertList[iElem].latency;
+                        statusrecord[iElem].subscriber = replObject.ConvertToUnmanagedString(convertList[iElem].subscriber);
                     }
                 }
             } else {

@@ -876,7 +876,8 @@ namespace pelsaDexManaged
 
         /// <summary>
         /// Null or empty input returns null, never an empty buffer. Otherwise the text is copied
-        /// into a buffer from Module1.sb, and the temporary HGlobal copy is freed before returning.
+        /// into a buffer from Module1.AllocateNativeBuffer, and the temporary HGlobal copy is freed
+        /// before returning.
         /// </summary>
         public unsafe char* ConvertToUnmanagedString(string msg)
         {
@@ -910,7 +911,7 @@ namespace pelsaDexManaged
             {
                 size = 0xffffffffffffffff;
             }
-            returnsz = (char*)Module1.sb(size);
+            returnsz = (char*)Module1.AllocateNativeBuffer((uint)size);
 
             Module1.wcscpy_s(returnsz, (Module1.wcslen(szAux) * 2), szAux);
 
