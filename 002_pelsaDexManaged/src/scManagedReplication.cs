@@ -715,14 +715,13 @@ namespace pelsaDexManaged
 
 
                                 // When a single record is requested for a named slave, any row
-                                // whose subscriber matches that name (case-insensitive) is skipped
-                                // without advancing i. The first non-matching row then fills slot
-                                // 0.
+                                // whose subscriber does not match that name (case-insensitive) is
+                                // skipped without advancing i. The matching row then fills slot 0.
                                 if (*elemcount == 1 && !string.IsNullOrEmpty(szSlaveServerName_str))
                                 {
                                     slave_str = (string)row[2];
                                     returnIndex = string.Compare(szSlaveServerName_str, slave_str, true);   // ignore case sensitivity
-                                    if (returnIndex == 0)
+                                    if (returnIndex != 0)
                                     {
                                         continue;   // skip this element
                                     }
@@ -739,7 +738,7 @@ namespace pelsaDexManaged
                                 statusrecord[i].publication_type = (int)row[6];
                                 statusrecord[i].subtype = (int)row[7];
 
-                                if (row[8] != null)
+                                if (row[8] != null && row[8] != DBNull.Value)
                                 {                                  
                                     statusrecord[i].latency = (int)row[8];  // timespan
                                 }
@@ -936,6 +935,9 @@ namespace pelsaDexManaged
             string szSlaveServerName_str = null;
             string szSlaveServerLogon_str = null;
             string szSlaveServerPassword_str = null;
+            string exceptionMessageString = null;
+            Microsoft.SqlServer.Management.Smo.SmoException smoEx = null;
+            Exception ex = null;
 
 
             bUseWindowSlave_str = false;
@@ -948,12 +950,82 @@ namespace pelsaDexManaged
             szMasterServerName_str = new string(szMasterServerName);
             bUseWindowSlave_str = bUseWindowsAuthenticationSlave;
             szSlaveServerName_str = new string(szSlaveServerName);
-            szSlaveServerLogon_str = new string(szSlaveServerName);
+            szSlaveServerLogon_str = new string(szSlaveServerLogon);
             szSlaveServerPassword_str = new string(szSlaveServerPassword);
 
             returnstring = null;
 
-            return returnstring;
+            *errorvalue = 0;
+            try
+            {
+                // Each connection uses its own Windows or SQL authentication choice.
+                publisherConn = new Microsoft.SqlServer.Management.Common.ServerConnection(szMasterServerName_str);
+                if (null == publisherConn)
+                {
+                    throw new Exception(string.Format("Could not create Master Server Connection object"));
+                }
+
+                if (bUseWindowsAuthenticationMaster == true)
+                {
+                    publisherConn.LoginSecure = true;
+                }
+                else
+                {
+                    publisherConn.LoginSecure = false;
+                    publisherConn.Login = szDatabaseUIDMaster_str;
+                    publisherConn.Password = szDatabasePWDMaster_str;
+                }
+
+                publisherConn.Connect();
+
+                slaveServerConn = new Microsoft.SqlServer.Management.Common.ServerConnection(szSlaveServerName_str);
+                if (null == slaveServerConn)
+                {
+                    throw new Exception(string.Format("Could not create Slave Server Connection object"));
+                }
+
+                if (bUseWindowSlave_str == true)
+                {
+                    slaveServerConn.LoginSecure = true;
+                }
+                else
+                {
+                    slaveServerConn.LoginSecure = false;
+                    slaveServerConn.Login = szSlaveServerLogon_str;
+                    slaveServerConn.Password = szSlaveServerPassword_str;
+                }
+
+                slaveServerConn.Connect();
+            }
+            catch (Microsoft.SqlServer.Management.Smo.SmoException smoEx1)
+            {
+                smoEx = smoEx1;
+                // -1 for SMO failures, -2 otherwise. A null return with 0 means both connected.
+                returnstring = "SMO Exception from pelsaDexManaged::scManagedReplication::TestReplicationConnection() : ";
+                exceptionMessageString = BuildExceptionString(smoEx, returnstring);
+                *errorvalue = -1;
+            }
+            catch (System.Exception ex1)
+            {
+                ex = ex1;
+                returnstring = "General Exception from pelsaDexManaged::scManagedReplication::TestReplicationConnection() : ";
+                exceptionMessageString = BuildExceptionString(ex, returnstring);
+                *errorvalue = -2;
+            }
+            finally
+            {
+                // Disconnect.
+                if (slaveServerConn != null)
+                {
+                    slaveServerConn.Disconnect();
+                }
+                if (publisherConn != null)
+                {
+                    publisherConn.Disconnect();
+                }
+            }
+
+            return (exceptionMessageString);
         }
 
         #region IDisposable Members

@@ -125,6 +125,18 @@ namespace pelsaDexManaged.Tests
             }
         }
 
+        private string TestConnection(string slavePassword, out int error)
+        {
+            int code = 0;
+            fixed (pelsaDexUnManaged.CSCReplication* instance = &native)
+            fixed (char* uid = "sa", pwd = "secret", server = "PUB", slave = "SUB1", slaveUid = "sub", slavePwd = slavePassword)
+            {
+                string text = Text(Module1.TestReplicationConnectionNative(instance, false, uid, pwd, server, false, slave, slaveUid, slavePwd, &code));
+                error = code;
+                return text;
+            }
+        }
+
         // GetSubscriptionListNative
 
         [Fact]
@@ -204,6 +216,27 @@ namespace pelsaDexManaged.Tests
         }
 
         [Fact]
+        public void StatusForNamedSubscriberWritesThatSubscribersRecord()
+        {
+            WriteTwoSubscriptions("distribution");
+            _statusRecord* records = stackalloc _statusRecord[1];
+            Assert.Null(GetStatus("sub2", 1, records, out int count, out int error));
+            Assert.Equal(0, error);
+            Assert.Equal(1, count);
+            Assert.Equal(("SUB2", 3, 2, 7), (Text(records[0].subscriber), records[0].status, records[0].warning, records[0].latency));
+        }
+
+        [Fact]
+        public void StatusWithEmptyLatencySucceeds()
+        {
+            WriteState(new[] { "SCDistribution" }, Subscription("SUB1", 1, 0, null));
+            _statusRecord* records = stackalloc _statusRecord[1];
+            Assert.Null(GetStatus("", 1, records, out int count, out int error));
+            Assert.Equal((0, 1), (error, count));
+            Assert.Equal(("SUB1", 0), (Text(records[0].subscriber), records[0].latency));
+        }
+
+        [Fact]
         public void StatusWithoutDistributionDatabaseIsAnApplicationError()
         {
             WriteTwoSubscriptions();
@@ -221,6 +254,25 @@ namespace pelsaDexManaged.Tests
             string text = GetStatus("", -1, null, out _, out int error);
             Assert.Equal(-3, error);
             Assert.StartsWith("General Exception from pelsaDexUnManaged::CSCReplication::GetSubscriptionStatus - Error: \n", text);
+        }
+
+        // TestReplicationConnectionNative
+
+        [Fact]
+        public void TestConnectsMasterAndSlaveWithTheirOwnLogins()
+        {
+            WriteState(new string[0]);
+            Assert.Null(TestConnection("pw", out int error));
+            Assert.Equal(0, error);
+        }
+
+        [Fact]
+        public void TestWithWrongSlavePasswordFails()
+        {
+            WriteState(new string[0]);
+            string text = TestConnection("wrong", out int error);
+            Assert.Equal(-2, error);
+            Assert.StartsWith("General Exception from pelsaDexManaged::scManagedReplication::TestReplicationConnection() : Login failed for user 'sub'", text);
         }
     }
 }
