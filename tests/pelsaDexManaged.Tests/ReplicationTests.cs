@@ -88,29 +88,24 @@ namespace pelsaDexManaged.Tests
             }
         }
 
-        private string Delete(string subscriber, out int error)
+        private delegate char* SubscriptionEntryPoint(pelsaDexUnManaged.CSCReplication* instance, bool windows, char* uid, char* pwd, char* db, char* server, char* name, int* error);
+
+        /// <summary>Calls DeleteSubscriptionNative or CleanupSubscriptionNative with a SQL login on server.</summary>
+        private string ChangeSubscription(SubscriptionEntryPoint entryPoint, string login, string password, string server, string name, out int error)
         {
             int code = 0;
             fixed (pelsaDexUnManaged.CSCReplication* instance = &native)
-            fixed (char* uid = "sa", pwd = "secret", db = "sccore", server = "PUB", name = subscriber)
+            fixed (char* uid = login, pwd = password, db = "sccore", serverName = server, subscription = name)
             {
-                string text = Text(Module1.DeleteSubscriptionNative(instance, false, uid, pwd, db, server, name, &code));
+                string text = Text(entryPoint(instance, false, uid, pwd, db, serverName, subscription, &code));
                 error = code;
                 return text;
             }
         }
 
-        private string Cleanup(string publisher, out int error)
-        {
-            int code = 0;
-            fixed (pelsaDexUnManaged.CSCReplication* instance = &native)
-            fixed (char* uid = "sub", pwd = "pw", db = "sccore", server = "SUB1", name = publisher)
-            {
-                string text = Text(Module1.CleanupSubscriptionNative(instance, false, uid, pwd, db, server, name, &code));
-                error = code;
-                return text;
-            }
-        }
+        private string Delete(string subscriber, out int error) => ChangeSubscription(Module1.DeleteSubscriptionNative, "sa", "secret", "PUB", subscriber, out error);
+
+        private string Cleanup(string publisher, out int error) => ChangeSubscription(Module1.CleanupSubscriptionNative, "sub", "pw", "SUB1", publisher, out error);
 
         private string GetStatus(string slave, int elemcount, _statusRecord* records, out int count, out int error)
         {
