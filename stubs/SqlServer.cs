@@ -128,13 +128,17 @@ namespace Microsoft.SqlServer.Management.Common
             IsOpen = false;
         }
 
-        /// <summary>Connects on first use, as the objects that run on this connection do.</summary>
-        internal void EnsureOpen()
+        /// <summary>
+        /// The servers' state, read once the connection is open: the objects that run on this
+        /// connection connect on first use.
+        /// </summary>
+        internal DataSet OpenState()
         {
             if (!IsOpen)
             {
                 Connect();
             }
+            return ServerState.Load();
         }
 
         /// <summary>
@@ -144,10 +148,9 @@ namespace Microsoft.SqlServer.Management.Common
         /// </summary>
         public int ExecuteNonQuery(string sqlCommand)
         {
-            EnsureOpen();
+            DataSet state = OpenState();
             const string literal = @"'((?:[^']|'')*)'";
             Match match;
-            DataSet state = ServerState.Load();
             if ((match = Regex.Match(sqlCommand, @"^\s*use\s+(\w+)\s*$", RegexOptions.IgnoreCase)).Success)
             {
                 if (ServerState.Rows(state, "Database", "Server", ServerInstance, "Name", match.Groups[1].Value).Count == 0)
@@ -200,15 +203,16 @@ namespace Microsoft.SqlServer.Management.Smo
 
         private string Property(string column)
         {
+            DataSet state;
             try
             {
-                ConnectionContext.EnsureOpen();
+                state = ConnectionContext.OpenState();
             }
             catch (Exception ex)
             {
                 throw new SmoException(string.Format("Failed to connect to server {0}.", ConnectionContext.ServerInstance), ex);
             }
-            return ServerState.Rows(ServerState.Load(), "Server", "Name", ConnectionContext.ServerInstance)[0][column] as string;
+            return ServerState.Rows(state, "Server", "Name", ConnectionContext.ServerInstance)[0][column] as string;
         }
     }
 }
@@ -243,8 +247,7 @@ namespace Microsoft.SqlServer.Replication
         {
             get
             {
-                ConnectionContext.EnsureOpen();
-                return ServerState.Rows(ServerState.Load(), "Publication", "Server", ConnectionContext.ServerInstance,
+                return ServerState.Rows(ConnectionContext.OpenState(), "Publication", "Server", ConnectionContext.ServerInstance,
                                         "Database", DatabaseName, "Name", Name).Count > 0;
             }
         }
@@ -252,9 +255,8 @@ namespace Microsoft.SqlServer.Replication
         /// <summary>One TransSubscription for each subscription of this publication.</summary>
         public ArrayList EnumSubscriptions()
         {
-            ConnectionContext.EnsureOpen();
             ArrayList subscriptions = new ArrayList();
-            foreach (DataRow row in ServerState.Rows(ServerState.Load(), "Subscription", "Server", ConnectionContext.ServerInstance,
+            foreach (DataRow row in ServerState.Rows(ConnectionContext.OpenState(), "Subscription", "Server", ConnectionContext.ServerInstance,
                                                      "publisher_db", DatabaseName, "publication", Name))
             {
                 subscriptions.Add(new TransSubscription
@@ -283,18 +285,17 @@ namespace Microsoft.SqlServer.Replication
 
         public string DatabaseName { get; set; }
 
-        public bool IsExistingObject => Rows(ServerState.Load()).Count > 0;
+        public bool IsExistingObject => Rows(ConnectionContext.OpenState()).Count > 0;
 
         public void Remove()
         {
-            DataSet state = ServerState.Load();
+            DataSet state = ConnectionContext.OpenState();
             Rows(state).ForEach(row => row.Delete());
             ServerState.Save(state);
         }
 
         private List<DataRow> Rows(DataSet state)
         {
-            ConnectionContext.EnsureOpen();
             return ServerState.Rows(state, "Subscription", "Server", ConnectionContext.ServerInstance, "publisher_db", DatabaseName,
                                     "publication", PublicationName, "subscriber", SubscriberName, "subscriber_db", SubscriptionDBName);
         }
@@ -315,8 +316,7 @@ namespace Microsoft.SqlServer.Replication
         /// <summary>Whether the database exists on the server.</summary>
         public bool LoadProperties()
         {
-            connection.EnsureOpen();
-            return ServerState.Rows(ServerState.Load(), "Database", "Server", connection.ServerInstance, "Name", name).Count > 0;
+            return ServerState.Rows(connection.OpenState(), "Database", "Server", connection.ServerInstance, "Name", name).Count > 0;
         }
     }
 
@@ -344,8 +344,7 @@ namespace Microsoft.SqlServer.Replication
         /// </summary>
         public bool LoadProperties()
         {
-            connection.EnsureOpen();
-            DataSet state = ServerState.Load();
+            DataSet state = connection.OpenState();
             DataRow server = ServerState.Rows(state, "Server", "Name", connection.ServerInstance)[0];
             string netName = server["NetName"] as string;
             string instanceName = server["InstanceName"] as string;
@@ -359,8 +358,7 @@ namespace Microsoft.SqlServer.Replication
         /// <summary>One table with a row for each subscription of the publication.</summary>
         public DataSet EnumSubscriptions2(SubscriptionResultOption subscriptionResultOption)
         {
-            connection.EnsureOpen();
-            DataSet state = ServerState.Load();
+            DataSet state = connection.OpenState();
             DataTable subscriptions = state.Tables["Subscription"].Clone();
             foreach (DataRow row in ServerState.Rows(state, "Subscription", "Server", connection.ServerInstance,
                                                      "publisher_db", publicationDBName, "publication", name))
