@@ -703,17 +703,6 @@ namespace pelsaDexManaged
                                 row = (System.Data.DataRow)enumerator1.Current;
 
 
-                                // Once i reaches *elemcount, rows are still counted but no longer
-                                // stored. That makes i end up as the total row count, which the
-                                // check after the loops compares against. Example: elemcount 3
-                                // with 5 rows fills slots 0..2 and leaves i = 5.
-                                if (i >= *elemcount)
-                                {
-                                    i++;
-                                    continue;   // skip this element
-                                }
-
-
                                 // When a single record is requested for a named slave, any row
                                 // whose subscriber does not match that name (case-insensitive) is
                                 // skipped without advancing i. The matching row then fills slot 0.
@@ -726,6 +715,18 @@ namespace pelsaDexManaged
                                         continue;   // skip this element
                                     }
                                 }
+
+                                // Once i reaches *elemcount, rows that the filter above keeps are
+                                // still counted but no longer stored. That makes i end up as the
+                                // count of those rows (every row when no slave is named), which the
+                                // check after the loops compares against. Example: elemcount 3
+                                // with 5 rows fills slots 0..2 and leaves i = 5.
+                                if (i >= *elemcount)
+                                {
+                                    i++;
+                                    continue;   // skip this element
+                                }
+
 
                                 // Column positions follow the DataSet returned by
                                 // EnumSubscriptions2, so any change to the indexes must match that

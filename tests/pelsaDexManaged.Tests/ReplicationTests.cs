@@ -215,10 +215,10 @@ namespace pelsaDexManaged.Tests
         {
             WriteTwoSubscriptions("distribution");
             _statusRecord* records = stackalloc _statusRecord[1];
-            Assert.Null(GetStatus("sub2", 1, records, out int count, out int error));
+            Assert.Null(GetStatus("sub1", 1, records, out int count, out int error));
             Assert.Equal(0, error);
             Assert.Equal(1, count);
-            Assert.Equal(("SUB2", 3, 2, 7), (Text(records[0].subscriber), records[0].status, records[0].warning, records[0].latency));
+            Assert.Equal(("SUB1", 1, 0, 5), (Text(records[0].subscriber), records[0].status, records[0].warning, records[0].latency));
         }
 
         [Fact]
