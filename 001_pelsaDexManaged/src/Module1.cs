@@ -68,6 +68,7 @@ internal class Module1 {
             if (!System.Object.ReferenceEquals(innerEx, null)) {
                 // Nested messages are appended one after another with no separator, down to the
                 // innermost exception.
+                errorMsg += innerEx.Message;
                 while (!System.Object.ReferenceEquals(innerEx.InnerException, null)) {
                     errorMsg += innerEx.InnerException.Message;
                     innerEx = innerEx.InnerException;
@@ -109,6 +110,7 @@ internal class Module1 {
             errorMsg += copy_cb.Message;
             System.Exception innerEx = copy_cb.InnerException;
             if (!System.Object.ReferenceEquals(innerEx, null)) {
+                errorMsg += innerEx.Message;
                 while (!System.Object.ReferenceEquals(innerEx.InnerException, null)) {
                     errorMsg += innerEx.InnerException.Message;
                     innerEx = innerEx.InnerException;
@@ -142,6 +144,7 @@ internal class Module1 {
             errorMsg += copy_cb.Message;
             System.Exception innerEx = copy_cb.InnerException;
             if (!System.Object.ReferenceEquals(innerEx, null)) {
+                errorMsg += innerEx.Message;
                 while (!System.Object.ReferenceEquals(innerEx.InnerException, null)) {
                     errorMsg += innerEx.InnerException.Message;
                     innerEx = innerEx.InnerException;
@@ -219,6 +222,7 @@ internal class Module1 {
             errorMsg += copy_cb.Message;
             System.Exception innerEx = copy_cb.InnerException;
             if (!System.Object.ReferenceEquals(innerEx, null)) {
+                errorMsg += innerEx.Message;
                 while (!System.Object.ReferenceEquals(innerEx.InnerException, null)) {
                     errorMsg += innerEx.InnerException.Message;
                     innerEx = innerEx.InnerException;
@@ -256,6 +260,7 @@ internal class Module1 {
             errorMsg += copy_cb.Message;
             System.Exception innerEx = copy_cb.InnerException;
             if (!System.Object.ReferenceEquals(innerEx, null)) {
+                errorMsg += innerEx.Message;
                 while (!System.Object.ReferenceEquals(innerEx.InnerException, null)) {
                     errorMsg += innerEx.InnerException.Message;
                     innerEx = innerEx.InnerException;

@@ -51,6 +51,7 @@ namespace pelsaDexManaged
             ie = ex.InnerException;
             if (ie != null)
             {
+                exceptionMessageString = exceptionMessageString + ie.Message;
                 while (!ReferenceEquals(ie.InnerException, null))
                 {
                     exceptionMessageString = exceptionMessageString + ie.InnerException.Message;
@@ -74,6 +75,7 @@ namespace pelsaDexManaged
             ie = ex.InnerException;
             if (ie != null)
             {
+                exceptionMessageString = exceptionMessageString + ie.Message;
                 while (!ReferenceEquals(ie.InnerException, null))
                 {
                     exceptionMessageString = exceptionMessageString + ie.InnerException.Message;
@@ -361,9 +363,9 @@ namespace pelsaDexManaged
                 TSQLstring = "use sccore";
                 srv.ConnectionContext.ExecuteNonQuery(TSQLstring);
 
-                // Single quotes in the subscriber name are doubled so the name stays one T-SQL
-                // string literal, for example O'Neil becomes 'O''Neil'.
-                TSQLstring = "exec sp_subscription_cleanup '" + subscriber_str.Replace("'", "''") + "', 'sccore', 'sccoreTrans'";
+                // Single quotes in the subscriber, database and publication names are doubled so
+                // each stays one T-SQL string literal, for example O'Neil becomes 'O''Neil'.
+                TSQLstring = "exec sp_subscription_cleanup '" + subscriber_str.Replace("'", "''") + "', '" + m_pwzDBName.Replace("'", "''") + "', '" + szPubName.Replace("'", "''") + "'";
                 srv.ConnectionContext.ExecuteNonQuery(TSQLstring);
 
                 TSQLstring = "go";
@@ -482,7 +484,7 @@ namespace pelsaDexManaged
                         {
                             transSubscription = (Microsoft.SqlServer.Replication.TransSubscription)enum1.Current;
                             subscriber_str = transSubscription.SubscriberName;
-                            subscriber_str.Replace("\\", "\\\\");
+                            subscriber_str = subscriber_str.Replace("\\", "\\\\");
 
                             // Concatenating onto null starts with an empty string, so the first
                             // name needs no special case.
@@ -756,7 +758,10 @@ namespace pelsaDexManaged
                                 }
                                 statusrecord[i].timetoexpiration = (int)row[12];
                                 statusrecord[i].expirationthreshold = (int)row[13];
-                                statusrecord[i].last_distsync = (DateTime)row[14];
+                                if (row[14] != null && row[14] != DBNull.Value)
+                                {
+                                    statusrecord[i].last_distsync = (DateTime)row[14];
+                                }
 
                                 statusrecord[i].distribution_agentname = ((string)row[15]);
 

@@ -41,12 +41,13 @@ namespace pelsaDexManaged.Tests
             return row.ToString();
         }
 
+        /// <summary>A subscription row; one without latency has never synchronized, so it has no last_distsync either.</summary>
         private static string Subscription(string subscriber, int status, int warning, int? latency)
         {
             return Row("Subscription", "status", status.ToString(), "warning", warning.ToString(), "subscriber", subscriber,
                        "subscriber_db", "sccore", "publisher_db", "sccore", "publication", "sccoreTrans", "publication_type", "0",
                        "subtype", "0", "latency", latency?.ToString(), "latencythreshold", "30", "timetoexpiration", "100",
-                       "expirationthreshold", "80", "last_distsync", "2026-12-01T10:00:00", "distribution_agentname", "agent-" + subscriber,
+                       "expirationthreshold", "80", "last_distsync", latency == null ? null : "2026-12-01T10:00:00", "distribution_agentname", "agent-" + subscriber,
                        "monitorranking", "1", "distributionagentjobid", "AAAAAAAAAAAAAAAAAAAAAA==", "distributionagentid", "1",
                        "distributionagentprofileid", "1", "Server", "PUB");
         }
@@ -222,7 +223,7 @@ namespace pelsaDexManaged.Tests
         }
 
         [Fact]
-        public void StatusWithEmptyLatencySucceeds()
+        public void StatusOfNeverSynchronizedSubscriptionSucceeds()
         {
             WriteState(new[] { "SCDistribution" }, Subscription("SUB1", 1, 0, null));
             _statusRecord* records = stackalloc _statusRecord[1];

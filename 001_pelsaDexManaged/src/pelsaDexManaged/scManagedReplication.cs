@@ -62,8 +62,8 @@ namespace pelsaDexManaged
 		private SnapshotGenerationAgent agent;
 
 		/// <summary>
-		/// Joins the prefix, the exception message and the messages of every nested inner exception
-		/// except the first inner one, with no separators.
+		/// Joins the prefix, the exception message and the messages of every nested inner exception,
+		/// with no separators.
 		/// </summary>
 		private string BuildExceptionString(Exception ex, string msgStr)
 		{
@@ -75,6 +75,7 @@ namespace pelsaDexManaged
 			ex2 = ex.InnerException;
 			if (ex2 != null)
 			{
+				text = text + ex2.Message;
 				while (object.ReferenceEquals(ex2.InnerException, null) != true)
 				{
 					string text3 = text;
@@ -96,6 +97,7 @@ namespace pelsaDexManaged
 			ex2 = ex.InnerException;
 			if (ex2 != null)
 			{
+				text = text + ex2.Message;
 				while (object.ReferenceEquals(ex2.InnerException, null) != true)
 				{
 					string text3 = text;
@@ -331,10 +333,10 @@ namespace pelsaDexManaged
 				}
 				text8 = "use sccore";
 				server2.ConnectionContext.ExecuteNonQuery(text8);
-				// Single quotes in the server name are doubled so the name stays one string
-				// literal in the statement.
+				// Single quotes in the server, database and publication names are doubled so each
+				// name stays one string literal in the statement.
 				text8 = "exec sp_subscription_cleanup '" + (text7 ?? string.Empty).Replace("'", "''");
-				text8 += "', 'sccore', 'sccoreTrans'";
+				text8 += "', '" + text3.Replace("'", "''") + "', '" + text6.Replace("'", "''") + "'";
 				server2.ConnectionContext.ExecuteNonQuery(text8);
 				text8 = "go";
 				server2.ConnectionContext.ExecuteNonQuery(text8);
@@ -424,9 +426,8 @@ namespace pelsaDexManaged
 					{
 						string subscriberName;
 						subscriberName = transSubscription.SubscriberName;
-						// The result of Replace is discarded, so backslashes in instance names
-						// reach the output unchanged.
-						subscriberName.Replace("\\", "\\\\");
+						// Backslashes in instance names are doubled in the output.
+						subscriberName = subscriberName.Replace("\\", "\\\\");
 						result = result + subscriberName;
 						result = result + "\n";
 						*nListCount = *nListCount + 1;
@@ -588,14 +589,6 @@ namespace pelsaDexManaged
 				{
 					foreach (DataRow dataRow in dataTable.Rows)
 					{
-						// Once the caller's capacity is reached, rows are still counted but not
-						// written, so the final count shows how many rows really exist even though
-						// the array holds at most *elemcount entries.
-						if (num >= *elemcount)
-						{
-							num++;
-							continue;
-						}
 						// The subscriber filter applies only when exactly one record is requested.
 						// Rows for other subscribers are skipped without advancing num, so the
 						// single slot is filled by the first matching row, compared without regard
@@ -610,6 +603,14 @@ namespace pelsaDexManaged
 									continue;
 								}
 							}
+						}
+						// Once the caller's capacity is reached, rows that the filter above keeps are
+						// still counted but not written, so the final count shows how many such rows
+						// really exist even though the array holds at most *elemcount entries.
+						if (num >= *elemcount)
+						{
+							num++;
+							continue;
 						}
 						statusrecord[num].status = (int)dataRow[0];
 						statusrecord[num].warning = (int)dataRow[1];
@@ -635,7 +636,10 @@ namespace pelsaDexManaged
 						}
 						statusrecord[num].timetoexpiration = (int)dataRow[12];
 						statusrecord[num].expirationthreshold = (int)dataRow[13];
-						statusrecord[num].last_distsync = (DateTime)dataRow[14];
+						if (dataRow[14] != null && dataRow[14] != DBNull.Value)
+						{
+							statusrecord[num].last_distsync = (DateTime)dataRow[14];
+						}
 						statusrecord[num].distribution_agentname = (string)dataRow[15];
 						if (statusrecord[num].publication_type == 2)
 						{
