@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 
@@ -10,15 +9,15 @@ using System.Security;
 internal class Module1 {
     [System.Runtime.InteropServices.DllImport("msvcrt.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int wcscpy_s(char* p0, uint p1, char* p2);
+    public static extern unsafe int wcscpy_s(char* destination, uint size, char* source);
 
     [System.Runtime.InteropServices.DllImport("pelsaDexUnManaged.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* AllocateNativeBuffer(uint p0);
+    public static extern unsafe void* AllocateNativeBuffer(uint size);
 
     [System.Runtime.InteropServices.DllImport("msvcrt.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint wcslen(char* p0);
+    public static extern unsafe uint wcslen(char* text);
 
     /// <summary>
     /// Set once a count mismatch in GetSubscriptionStatus has been reported, so later mismatches
@@ -43,7 +42,7 @@ internal class Module1 {
     /// Assignment copies nothing and returns the target unchanged. The source is ignored because
     /// the instance holds no fields that these methods read.
     /// </summary>
-    internal static unsafe pelsaDexUnManaged.CSCReplication* AssignCscReplication(pelsaDexUnManaged.CSCReplication* __instance, pelsaDexUnManaged.CSCReplication* _param0) {
+    internal static unsafe pelsaDexUnManaged.CSCReplication* AssignCscReplication(pelsaDexUnManaged.CSCReplication* __instance, pelsaDexUnManaged.CSCReplication* source) {
         return __instance;
     }
 
@@ -59,12 +58,12 @@ internal class Module1 {
             errorMsg = replObject.DeleteSubscription(bUseWindowsAuthenticationMaster, szDatabaseUIDMaster, szDatabasePWDMaster, pwzDBName, szMasterServerName, szSubscriptionName,
                                                      error);
             return replObject.ConvertToUnmanagedString(errorMsg);
-        } catch (System.Exception copy_cb) {
+        } catch (System.Exception ex) {
             // The text prefix names the native method, so a caller reading the string can tell
             // which entry point failed.
             errorMsg = "General Exception from pelsaDexUnManaged::CSCReplication::DeleteSubscription - Error: \n";
-            errorMsg += copy_cb.Message;
-            System.Exception innerEx = copy_cb.InnerException;
+            errorMsg += ex.Message;
+            System.Exception innerEx = ex.InnerException;
             if (!System.Object.ReferenceEquals(innerEx, null)) {
                 // Nested messages are appended one after another with no separator, down to the
                 // innermost exception.
@@ -80,13 +79,13 @@ internal class Module1 {
             char* unmanagedStringBuffer = (char*)unmanagedDataStringPtr.ToPointer();
             // The size is in bytes, two per UTF-16 char plus a terminator. For a 40-char message
             // this is 40*2+2 = 82, and the request below doubles it to 164 bytes.
-            uint seriousSize = wcslen(unmanagedStringBuffer) * 2u + 2u;
+            uint bufferSize = wcslen(unmanagedStringBuffer) * 2u + 2u;
             // Above int.MaxValue, doubling would wrap a uint, so the request is pinned to
             // uint.MaxValue instead.
-            uint num = (seriousSize <= int.MaxValue) ? (seriousSize * 2u) : uint.MaxValue;
+            uint requestSize = (bufferSize <= int.MaxValue) ? (bufferSize * 2u) : uint.MaxValue;
             // The caller owns this buffer. It comes from AllocateNativeBuffer, not the HGlobal
             // heap, so it must be released the way that allocator expects.
-            char* _unmanagedResult = (char*)AllocateNativeBuffer(num);
+            char* _unmanagedResult = (char*)AllocateNativeBuffer(requestSize);
             wcscpy_s(_unmanagedResult, wcslen(unmanagedStringBuffer) * 2u, unmanagedStringBuffer);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(unmanagedDataStringPtr);
             *error = -3;
@@ -105,10 +104,10 @@ internal class Module1 {
             replObject = new pelsaDexManaged.scManagedReplication();
             errorMsg = replObject.CleanupSubscription(bUseWindowsAuthenticationMaster, szDatabaseUIDMaster, szDatabasePWDMaster, pwzDBName, szMasterServerName, szSubscriptionName, error);
             return replObject.ConvertToUnmanagedString(errorMsg);
-        } catch (System.Exception copy_cb) {
+        } catch (System.Exception ex) {
             errorMsg = "General Exception from pelsaDexUnManaged::CSCReplication::CleanupSubscription - Error: \n";
-            errorMsg += copy_cb.Message;
-            System.Exception innerEx = copy_cb.InnerException;
+            errorMsg += ex.Message;
+            System.Exception innerEx = ex.InnerException;
             if (!System.Object.ReferenceEquals(innerEx, null)) {
                 errorMsg += innerEx.Message;
                 while (!System.Object.ReferenceEquals(innerEx.InnerException, null)) {
@@ -118,9 +117,9 @@ internal class Module1 {
             }
             System.IntPtr unmanagedDataStringPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(errorMsg);
             char* unmanagedStringBuffer = (char*)unmanagedDataStringPtr.ToPointer();
-            uint seriousSize = wcslen(unmanagedStringBuffer) * 2u + 2u;
-            uint num = (seriousSize <= int.MaxValue) ? (seriousSize * 2u) : uint.MaxValue;
-            char* _unmanagedResult = (char*)AllocateNativeBuffer(num);
+            uint bufferSize = wcslen(unmanagedStringBuffer) * 2u + 2u;
+            uint requestSize = (bufferSize <= int.MaxValue) ? (bufferSize * 2u) : uint.MaxValue;
+            char* _unmanagedResult = (char*)AllocateNativeBuffer(requestSize);
             wcscpy_s(_unmanagedResult, wcslen(unmanagedStringBuffer) * 2u, unmanagedStringBuffer);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(unmanagedDataStringPtr);
             *error = -3;
@@ -139,10 +138,10 @@ internal class Module1 {
             replObject = new pelsaDexManaged.scManagedReplication();
             errorMsg = replObject.GetSubscriptionList(bUseWindowsAuthentication, szDatabaseUID, szDatabasePWD, szMasterServerName, pwzDBName, pBufferLength, nListCount);
             return replObject.ConvertToUnmanagedString(errorMsg);
-        } catch (System.Exception copy_cb) {
+        } catch (System.Exception ex) {
             errorMsg = "General Exception from pelsaDexUnManaged::CSCReplication::GetSubscriptionList - Error: \n";
-            errorMsg += copy_cb.Message;
-            System.Exception innerEx = copy_cb.InnerException;
+            errorMsg += ex.Message;
+            System.Exception innerEx = ex.InnerException;
             if (!System.Object.ReferenceEquals(innerEx, null)) {
                 errorMsg += innerEx.Message;
                 while (!System.Object.ReferenceEquals(innerEx.InnerException, null)) {
@@ -152,9 +151,9 @@ internal class Module1 {
             }
             System.IntPtr unmanagedDataStringPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(errorMsg);
             char* unmanagedStringBuffer = (char*)unmanagedDataStringPtr.ToPointer();
-            uint seriousSize = wcslen(unmanagedStringBuffer) * 2u + 2u;
-            uint num = (seriousSize <= int.MaxValue) ? (seriousSize * 2u) : uint.MaxValue;
-            char* _unmanagedResult = (char*)AllocateNativeBuffer(num);
+            uint bufferSize = wcslen(unmanagedStringBuffer) * 2u + 2u;
+            uint requestSize = (bufferSize <= int.MaxValue) ? (bufferSize * 2u) : uint.MaxValue;
+            char* _unmanagedResult = (char*)AllocateNativeBuffer(requestSize);
             wcscpy_s(_unmanagedResult, wcslen(unmanagedStringBuffer) * 2u, unmanagedStringBuffer);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(unmanagedDataStringPtr);
             // Unlike the other entry points, nothing signals failure here except the message
@@ -217,10 +216,10 @@ internal class Module1 {
             System.GC.Collect();
             System.GC.WaitForPendingFinalizers();
             return _unmanagedResult;
-        } catch (System.Exception copy_cb) {
+        } catch (System.Exception ex) {
             errorMsg = "General Exception from pelsaDexUnManaged::CSCReplication::GetSubscriptionStatus - Error: \n";
-            errorMsg += copy_cb.Message;
-            System.Exception innerEx = copy_cb.InnerException;
+            errorMsg += ex.Message;
+            System.Exception innerEx = ex.InnerException;
             if (!System.Object.ReferenceEquals(innerEx, null)) {
                 errorMsg += innerEx.Message;
                 while (!System.Object.ReferenceEquals(innerEx.InnerException, null)) {
@@ -232,9 +231,9 @@ internal class Module1 {
             char* unmanagedStringBuffer = (char*)unmanagedDataStringPtr.ToPointer();
             // Same sizing as above: bytes for the chars plus the terminator, doubled, and pinned
             // to uint.MaxValue when doubling would overflow.
-            uint gubberSize = wcslen(unmanagedStringBuffer) * 2u + 2u;
-            uint num2 = (gubberSize <= int.MaxValue) ? (gubberSize * 2u) : uint.MaxValue;
-            char* _errorResult = (char*)AllocateNativeBuffer(num2);
+            uint bufferSize = wcslen(unmanagedStringBuffer) * 2u + 2u;
+            uint requestSize = (bufferSize <= int.MaxValue) ? (bufferSize * 2u) : uint.MaxValue;
+            char* _errorResult = (char*)AllocateNativeBuffer(requestSize);
             wcscpy_s(_errorResult, wcslen(unmanagedStringBuffer) * 2u, unmanagedStringBuffer);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(unmanagedDataStringPtr);
             *errorvalue = -3;
@@ -255,10 +254,10 @@ internal class Module1 {
                                                             bUseWindowsAuthenticationSlave, szSlaveServerName, szSlaveServerLogon, szSlaveServerPassword,
                                                             errorvalue);
             return replObject.ConvertToUnmanagedString(errorMsg);
-        } catch (System.Exception copy_cb) {
+        } catch (System.Exception ex) {
             errorMsg = "General Exception from pelsaDexUnManaged::CSCReplication::TestReplicationConnection - Error: \n";
-            errorMsg += copy_cb.Message;
-            System.Exception innerEx = copy_cb.InnerException;
+            errorMsg += ex.Message;
+            System.Exception innerEx = ex.InnerException;
             if (!System.Object.ReferenceEquals(innerEx, null)) {
                 errorMsg += innerEx.Message;
                 while (!System.Object.ReferenceEquals(innerEx.InnerException, null)) {
@@ -268,9 +267,9 @@ internal class Module1 {
             }
             System.IntPtr unmanagedDataStringPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(errorMsg);
             char* unmanagedStringBuffer = (char*)unmanagedDataStringPtr.ToPointer();
-            uint seriousSize3 = wcslen(unmanagedStringBuffer) * 2u + 2u;
-            uint num2 = (seriousSize3 <= int.MaxValue) ? (seriousSize3 * 2u) : uint.MaxValue;
-            char* _unmanagedResult = (char*)AllocateNativeBuffer(num2);
+            uint bufferSize = wcslen(unmanagedStringBuffer) * 2u + 2u;
+            uint requestSize = (bufferSize <= int.MaxValue) ? (bufferSize * 2u) : uint.MaxValue;
+            char* _unmanagedResult = (char*)AllocateNativeBuffer(requestSize);
             wcscpy_s(_unmanagedResult, wcslen(unmanagedStringBuffer) * 2u, unmanagedStringBuffer);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(unmanagedDataStringPtr);
             *errorvalue = -3;
