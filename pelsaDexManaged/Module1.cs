@@ -23,7 +23,7 @@ internal class Module1 {
     /// Set once a count mismatch in GetSubscriptionStatus has been reported, so later mismatches
     /// only update the count. It is kept across calls and cleared by a call whose count matches.
     /// </summary>
-    internal static bool verifyReg;
+    internal static bool countMismatchReported;
 
     /// <summary>
     /// Hands back the same pointer. CSCReplication carries no managed state here, so there is

@@ -117,7 +117,7 @@ namespace pelsaDexManaged
 
         }
 
-        private void ws()
+        private void ReleaseResources()
         {
             if (PUBLICATION_NAME_POSTFIX != null)
             {
@@ -149,7 +149,7 @@ namespace pelsaDexManaged
         // TRANSACTIONAL - Subscribe
         public unsafe string DeleteSubscription([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* pwzDBName, char* szMasterServerName, char* szSubscriptionName, int* error)
         {
-            string returnstring = null;
+            string messagePrefix = null;
             string szPubName;
             string szDatabaseUIDMaster_str;
             string szDatabasePWDMaster_str;
@@ -168,7 +168,7 @@ namespace pelsaDexManaged
             subscription = null;
             Microsoft.SqlServer.Management.Smo.SmoException smoEx = null;
             Exception ex = null;
-            int length;
+            int newlineIndex;
 
             szDatabaseUIDMaster_str = new string(szDatabaseUIDMaster);
             szDatabasePWDMaster_str = new string(szDatabasePWDMaster);
@@ -186,8 +186,8 @@ namespace pelsaDexManaged
             {
                 // Strips a trailing newline only when the first "\n" is the last character.
                 // Example: "SUB1\n" becomes "SUB1", while "A\nB\n" is left unchanged.
-                length = m_szSubscriptionName.IndexOf("\n");
-                if (length == (m_szSubscriptionName.Length - 1))
+                newlineIndex = m_szSubscriptionName.IndexOf("\n");
+                if (newlineIndex == (m_szSubscriptionName.Length - 1))
                 {
                     m_szSubscriptionName = m_szSubscriptionName.Substring(0, (m_szSubscriptionName.Length - 1));
                 }
@@ -244,15 +244,15 @@ namespace pelsaDexManaged
                 smoEx = smoEx1;
                 // Error codes: -1 for SMO failures, -2 for anything else. On success *error stays
                 // 0 and the returned string is null.
-                returnstring = "SMO Exception from pelsaDexManaged::scManagedReplication::DeleteSubscription() : ";
-                exceptionMessageString = BuildExceptionString(smoEx, returnstring);
+                messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::DeleteSubscription() : ";
+                exceptionMessageString = BuildExceptionString(smoEx, messagePrefix);
                 *error = Convert.ToInt32(-1);
             }
             catch (System.Exception ex1)
             {
                 ex = ex1;
-                returnstring = "General Exception from pelsaDexManaged::scManagedReplication::DeleteSubscription() : ";
-                exceptionMessageString = BuildExceptionString(ex, returnstring);
+                messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::DeleteSubscription() : ";
+                exceptionMessageString = BuildExceptionString(ex, messagePrefix);
                 *error = Convert.ToInt32(-2);
             }
             finally
@@ -277,7 +277,7 @@ namespace pelsaDexManaged
             string m_szMasterServerName;
             string m_szSubscriptionName;
             string exceptionMessageString;
-            string returnstring = null;
+            string messagePrefix = null;
 
             subscriber_str = "";
             szPubName = null;
@@ -377,15 +377,15 @@ namespace pelsaDexManaged
                 smoEx = smoEx1;
                 // Same error codes as DeleteSubscription: -1 for SMO failures, -2 otherwise. A
                 // null return means success.
-                returnstring = "SMO Exception from pelsaDexManaged::scManagedReplication::CleanupSubscription() : ";
-                exceptionMessageString = BuildExceptionString(smoEx, returnstring);
+                messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::CleanupSubscription() : ";
+                exceptionMessageString = BuildExceptionString(smoEx, messagePrefix);
                 *error = Convert.ToInt32(-1);
             }
             catch (System.Exception ex1)
             {
                 ex = ex1;
-                returnstring = "General Exception from pelsaDexManaged::scManagedReplication::CleanupSubscription() : ";
-                exceptionMessageString = BuildExceptionString(ex, returnstring);
+                messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::CleanupSubscription() : ";
+                exceptionMessageString = BuildExceptionString(ex, messagePrefix);
                 *error = Convert.ToInt32(-2);
             }
             finally
@@ -412,7 +412,7 @@ namespace pelsaDexManaged
             // Returns either a list of subscriber names, each followed by "\n", or the error text.
             // *nListCount is the number of names, or -1 (SMO) / -2 (other) on error.
             // *pBufferLength is only written on error.
-            string returnstring = null;
+            string messagePrefix = null;
             string szDatabaseUID_str;
             string szDatabasePWD_str;
             string szMasterServerName_str;
@@ -424,7 +424,7 @@ namespace pelsaDexManaged
             Microsoft.SqlServer.Management.Smo.SmoException smoEx = null;
             Exception ex = null;
             System.IDisposable disposable = null;
-            System.Collections.IEnumerator enum1 = null;
+            System.Collections.IEnumerator subscriptionEnumerator = null;
             Microsoft.SqlServer.Replication.TransSubscription transSubscription;
 
             szDatabaseUID_str = new string(szDatabaseUID);
@@ -436,7 +436,7 @@ namespace pelsaDexManaged
 
             subscriber_str = null;
             TotstrCleaned = null;
-            returnstring = null;
+            messagePrefix = null;
             transSubscription = null;
             *nListCount = 0;
             try
@@ -477,12 +477,12 @@ namespace pelsaDexManaged
                 if (publication.IsExistingObject)
                 {
                     // Enumerate all subscribers
-                    enum1 = publication.EnumSubscriptions().GetEnumerator();
+                    subscriptionEnumerator = publication.EnumSubscriptions().GetEnumerator();
                     try
                     {
-                        while (enum1.MoveNext())
+                        while (subscriptionEnumerator.MoveNext())
                         {
-                            transSubscription = (Microsoft.SqlServer.Replication.TransSubscription)enum1.Current;
+                            transSubscription = (Microsoft.SqlServer.Replication.TransSubscription)subscriptionEnumerator.Current;
                             subscriber_str = transSubscription.SubscriberName;
                             subscriber_str = subscriber_str.Replace("\\", "\\\\");
 
@@ -496,7 +496,7 @@ namespace pelsaDexManaged
                     finally
                     {
                         // The enumerator is disposed in finally whether or not enumeration throws.
-                        disposable = enum1 as System.IDisposable;
+                        disposable = subscriptionEnumerator as System.IDisposable;
                         if (disposable != null)
                             disposable.Dispose();
                     }
@@ -516,8 +516,8 @@ namespace pelsaDexManaged
             catch (Microsoft.SqlServer.Management.Smo.SmoException smoEx1)
             {
                 smoEx = smoEx1;
-                returnstring = "SMO Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionList() : ";
-                TotstrCleaned = this.BuildExceptionString(smoEx, returnstring);
+                messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionList() : ";
+                TotstrCleaned = this.BuildExceptionString(smoEx, messagePrefix);
 
                 *pBufferLength = -1;
                 *nListCount = -1;
@@ -525,8 +525,8 @@ namespace pelsaDexManaged
             catch (System.Exception ex1)
             {
                 ex = ex1;
-                returnstring = "General Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionList() : ";
-                TotstrCleaned = this.BuildExceptionString(ex, returnstring);
+                messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionList() : ";
+                TotstrCleaned = this.BuildExceptionString(ex, messagePrefix);
 
                 *pBufferLength = -2;
                 *nListCount = -2;
@@ -548,7 +548,7 @@ namespace pelsaDexManaged
         public unsafe string GetSubscriptionStatus([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* szMasterServerName, char* szSlaveServerName, ref SSubscriptionStatusRecord2[] statusrecord, int* elemcount, int* errorvalue)
         {
             Microsoft.SqlServer.Management.Common.ServerConnection publisherConn;
-            string returnstring = null;
+            string messagePrefix = null;
             string szDatabaseUIDMaster_str;
             string szDatabasePWDMaster_str;
             string szMasterServerName_str;
@@ -558,8 +558,8 @@ namespace pelsaDexManaged
             string publisherServerName;
             Microsoft.SqlServer.Management.Smo.Server m_srv;
             Microsoft.SqlServer.Replication.PublicationMonitor publicationMonitor = null;
-            System.Collections.IEnumerator enumerator1 = null;
-            System.Collections.IEnumerator enumerator2;
+            System.Collections.IEnumerator rowEnumerator = null;
+            System.Collections.IEnumerator tableEnumerator;
             System.Data.DataSet data;
             System.Data.DataRow row;
             System.Data.DataTable table;
@@ -570,22 +570,22 @@ namespace pelsaDexManaged
 			
 			
             int i;
-            System.IDisposable disposable = null;
-            System.IDisposable dispose = null;
+            System.IDisposable tableDisposable = null;
+            System.IDisposable rowDisposable = null;
             string slave_str;
 
             szDatabaseUIDMaster_str = new string(szDatabaseUIDMaster);
             szDatabasePWDMaster_str = new string(szDatabasePWDMaster);
             szMasterServerName_str = new string(szMasterServerName);
             szSlaveServerName_str = new string(szSlaveServerName);
-            returnstring = null;
+            messagePrefix = null;
             publisherServerName = "";
             publisherConn = null;
             publicationMonitor = null;
             m_srv = null;
 
 
-            int returnIndex;
+            int compareResult;
             *errorvalue = 0;
             try
             {
@@ -691,18 +691,18 @@ namespace pelsaDexManaged
                 // compared below covers all of them.
                 data = publicationMonitor.EnumSubscriptions2(Microsoft.SqlServer.Replication.SubscriptionResultOption.AllSubscriptions);
                 i = 0;
-                enumerator2 = data.Tables.GetEnumerator();
+                tableEnumerator = data.Tables.GetEnumerator();
                 try
                 {
-                    while (enumerator2.MoveNext())
+                    while (tableEnumerator.MoveNext())
                     {
-                        table = (System.Data.DataTable)enumerator2.Current;
-                        enumerator1 = table.Rows.GetEnumerator();
+                        table = (System.Data.DataTable)tableEnumerator.Current;
+                        rowEnumerator = table.Rows.GetEnumerator();
                         try
                         {
-                            while (enumerator1.MoveNext())
+                            while (rowEnumerator.MoveNext())
                             {
-                                row = (System.Data.DataRow)enumerator1.Current;
+                                row = (System.Data.DataRow)rowEnumerator.Current;
 
 
                                 // When a single record is requested for a named slave, any row
@@ -711,8 +711,8 @@ namespace pelsaDexManaged
                                 if (*elemcount == 1 && !string.IsNullOrEmpty(szSlaveServerName_str))
                                 {
                                     slave_str = (string)row[2];
-                                    returnIndex = string.Compare(szSlaveServerName_str, slave_str, true);   // ignore case sensitivity
-                                    if (returnIndex != 0)
+                                    compareResult = string.Compare(szSlaveServerName_str, slave_str, true);   // ignore case sensitivity
+                                    if (compareResult != 0)
                                     {
                                         continue;   // skip this element
                                     }
@@ -804,34 +804,34 @@ namespace pelsaDexManaged
                         }
                         finally
                         {
-                            dispose = enumerator1 as System.IDisposable;
-                            if (dispose != null)
-                                dispose.Dispose();
+                            rowDisposable = rowEnumerator as System.IDisposable;
+                            if (rowDisposable != null)
+                                rowDisposable.Dispose();
                         }
                     } // end while
                 }
                 finally
                 {
-                    disposable = enumerator2 as System.IDisposable;
-                    if (disposable != null)
-                        disposable.Dispose();
+                    tableDisposable = tableEnumerator as System.IDisposable;
+                    if (tableDisposable != null)
+                        tableDisposable.Dispose();
                 }
 
 
                 // A count mismatch is reported only once. The first mismatch writes the real count
-                // to *elemcount, sets Module1.verifyReg and throws (errorvalue -3). Later
+                // to *elemcount, sets Module1.countMismatchReported and throws (errorvalue -3). Later
                 // mismatches only update the count. A matching count clears the flag, so the next
                 // mismatch is reported again.
                 if (i != *elemcount)
                 {
                     // the case that there is discrepancy between the no. of replications in DB and actuall no. subscriptions
-                    if (Module1.verifyReg == false)
+                    if (Module1.countMismatchReported == false)
                     {
                         // Keeps the caller's expected count for the message before *elemcount is
                         // overwritten with the actual one.
                         int returnElemCount = *elemcount;
                         *elemcount = i; // allow to return number of objects in the gui
-                        Module1.verifyReg = true;
+                        Module1.countMismatchReported = true;
                         throw new System.Exception(string.Format("No. of registered replication(s) in FenreVo DB ({0}) does not match the actual count af Subscriptions ({1}) to the Publication: 'sccoreTrans'", returnElemCount, i));
                     }
                     else
@@ -841,29 +841,29 @@ namespace pelsaDexManaged
                 }
                 else
                 {
-                    Module1.verifyReg = false;
+                    Module1.countMismatchReported = false;
                     *elemcount = i; // allow to return number of objects in the gui
                 }
             } // end try
             catch (System.ApplicationException applicationEx1)
             {
                 applicationEx = applicationEx1;
-                returnstring = "Application Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
-                exceptionMessageString = BuildExceptionString(applicationEx, returnstring);
+                messagePrefix = "Application Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
+                exceptionMessageString = BuildExceptionString(applicationEx, messagePrefix);
                 *errorvalue = -1;
             }
             catch (Microsoft.SqlServer.Management.Smo.SmoException smoEx1)
             {
                 smoEx = smoEx1;
-                returnstring = "SMO Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
-                exceptionMessageString = BuildExceptionString(smoEx, returnstring);
+                messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
+                exceptionMessageString = BuildExceptionString(smoEx, messagePrefix);
                 *errorvalue = -2;
             }
             catch (Exception ex1)
             {
                 ex = ex1;
-                returnstring = "General Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
-                exceptionMessageString = BuildExceptionString(ex, returnstring);
+                messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
+                exceptionMessageString = BuildExceptionString(ex, messagePrefix);
                 *errorvalue = -3;
             }
             finally
@@ -933,7 +933,7 @@ namespace pelsaDexManaged
         //
         public unsafe string TestReplicationConnection([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* szMasterServerName, [MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationSlave, char* szSlaveServerName, char* szSlaveServerLogon, char* szSlaveServerPassword, int* errorvalue)
         {
-            string returnstring = null;
+            string messagePrefix = null;
             string szDatabaseUIDMaster_str = null;
             string szDatabasePWDMaster_str = null;
             string szMasterServerName_str = null;
@@ -959,7 +959,7 @@ namespace pelsaDexManaged
             szSlaveServerLogon_str = new string(szSlaveServerLogon);
             szSlaveServerPassword_str = new string(szSlaveServerPassword);
 
-            returnstring = null;
+            messagePrefix = null;
 
             *errorvalue = 0;
             try
@@ -1007,15 +1007,15 @@ namespace pelsaDexManaged
             {
                 smoEx = smoEx1;
                 // -1 for SMO failures, -2 otherwise. A null return with 0 means both connected.
-                returnstring = "SMO Exception from pelsaDexManaged::scManagedReplication::TestReplicationConnection() : ";
-                exceptionMessageString = BuildExceptionString(smoEx, returnstring);
+                messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::TestReplicationConnection() : ";
+                exceptionMessageString = BuildExceptionString(smoEx, messagePrefix);
                 *errorvalue = -1;
             }
             catch (System.Exception ex1)
             {
                 ex = ex1;
-                returnstring = "General Exception from pelsaDexManaged::scManagedReplication::TestReplicationConnection() : ";
-                exceptionMessageString = BuildExceptionString(ex, returnstring);
+                messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::TestReplicationConnection() : ";
+                exceptionMessageString = BuildExceptionString(ex, messagePrefix);
                 *errorvalue = -2;
             }
             finally
@@ -1036,11 +1036,11 @@ namespace pelsaDexManaged
 
         #region IDisposable Members
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool t)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (t)
+            if (disposing)
             {
-                ws();
+                ReleaseResources();
             }
         }
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Xml.Linq;
 using Xunit;
 
-// The tests share SQLSERVER_STANDIN and Module1.verifyReg.
+// The tests share SQLSERVER_STANDIN and Module1.countMismatchReported.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace pelsaDexManaged.Tests
