@@ -166,8 +166,6 @@ namespace pelsaDexManaged
             szDatabasePWDMaster_str = null;
             exceptionMessageString = null;
             subscription = null;
-            Microsoft.SqlServer.Management.Smo.SmoException smoEx = null;
-            Exception ex = null;
             int newlineIndex;
 
             szDatabaseUIDMaster_str = new string(szDatabaseUIDMaster);
@@ -239,21 +237,19 @@ namespace pelsaDexManaged
                     throw new Exception(string.Format("The subscription to {0} does not exist on {1} - m_szMasterServerName = {2} - m_szSubscriptionName = {3} - m_szPublicationName = {4} - SUBSCRIPTION_DB_NAME = {5} - m_szDBName = {6}", szPubName, m_szSubscriptionName, m_szMasterServerName, m_szSubscriptionName, szPubName, SUBSCRIPTION_DB_NAME, m_pwzDBName));
                 }
             }
-            catch (Microsoft.SqlServer.Management.Smo.SmoException smoEx1)
+            catch (Microsoft.SqlServer.Management.Smo.SmoException smoEx)
             {
-                smoEx = smoEx1;
                 // Error codes: -1 for SMO failures, -2 for anything else. On success *error stays
                 // 0 and the returned string is null.
                 messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::DeleteSubscription() : ";
                 exceptionMessageString = BuildExceptionString(smoEx, messagePrefix);
-                *error = Convert.ToInt32(-1);
+                *error = -1;
             }
-            catch (System.Exception ex1)
+            catch (System.Exception ex)
             {
-                ex = ex1;
                 messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::DeleteSubscription() : ";
                 exceptionMessageString = BuildExceptionString(ex, messagePrefix);
-                *error = Convert.ToInt32(-2);
+                *error = -2;
             }
             finally
             {
@@ -287,8 +283,6 @@ namespace pelsaDexManaged
             Microsoft.SqlServer.Management.Smo.Server srv;
 
             string TSQLstring;
-            Microsoft.SqlServer.Management.Smo.SmoException smoEx = null;
-            Exception ex = null;
 
             szDatabaseUIDMaster_str = new string(szDatabaseUIDMaster);
             szDatabasePWDMaster_str = new string(szDatabasePWDMaster);
@@ -372,21 +366,19 @@ namespace pelsaDexManaged
                 srv.ConnectionContext.ExecuteNonQuery(TSQLstring);
 
             }
-            catch (Microsoft.SqlServer.Management.Smo.SmoException smoEx1)
+            catch (Microsoft.SqlServer.Management.Smo.SmoException smoEx)
             {
-                smoEx = smoEx1;
                 // Same error codes as DeleteSubscription: -1 for SMO failures, -2 otherwise. A
                 // null return means success.
                 messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::CleanupSubscription() : ";
                 exceptionMessageString = BuildExceptionString(smoEx, messagePrefix);
-                *error = Convert.ToInt32(-1);
+                *error = -1;
             }
-            catch (System.Exception ex1)
+            catch (System.Exception ex)
             {
-                ex = ex1;
                 messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::CleanupSubscription() : ";
                 exceptionMessageString = BuildExceptionString(ex, messagePrefix);
-                *error = Convert.ToInt32(-2);
+                *error = -2;
             }
             finally
             {
@@ -420,9 +412,6 @@ namespace pelsaDexManaged
             string m_pwzDBName;
             string subscriber_str = null;
             string TotstrCleaned = null;
-            string exceptionMessageString = null;
-            Microsoft.SqlServer.Management.Smo.SmoException smoEx = null;
-            Exception ex = null;
             System.IDisposable disposable = null;
             System.Collections.IEnumerator subscriptionEnumerator = null;
             Microsoft.SqlServer.Replication.TransSubscription transSubscription;
@@ -513,18 +502,16 @@ namespace pelsaDexManaged
 
 
             } // end try
-            catch (Microsoft.SqlServer.Management.Smo.SmoException smoEx1)
+            catch (Microsoft.SqlServer.Management.Smo.SmoException smoEx)
             {
-                smoEx = smoEx1;
                 messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionList() : ";
                 TotstrCleaned = this.BuildExceptionString(smoEx, messagePrefix);
 
                 *pBufferLength = -1;
                 *nListCount = -1;
             }
-            catch (System.Exception ex1)
+            catch (System.Exception ex)
             {
-                ex = ex1;
                 messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionList() : ";
                 TotstrCleaned = this.BuildExceptionString(ex, messagePrefix);
 
@@ -564,9 +551,6 @@ namespace pelsaDexManaged
             System.Data.DataRow row;
             System.Data.DataTable table;
             string exceptionMessageString = null;
-            Exception ex = null;
-            Microsoft.SqlServer.Management.Smo.SmoException smoEx = null;
-            System.ApplicationException applicationEx = null;
 			
 			
             int i;
@@ -779,15 +763,11 @@ namespace pelsaDexManaged
                                 statusrecord[i].monitorranking = (int)row[23];
 
                                 // distributionagentjobid
-                                statusrecord[i].distributionagentjobid = new byte[16];
-                                // The job id is taken directly from the row's byte array, which
-                                // replaces the 16-byte array allocated just before.
                                 statusrecord[i].distributionagentjobid = (byte[])row[24];
 
                                 if (statusrecord[i].publication_type == 2)
                                 {
                                     // mergeagentjobid
-                                    statusrecord[i].mergeagentjobid = new byte[16];
                                     statusrecord[i].mergeagentjobid = (byte[])row[25];
                                 }
 
@@ -845,23 +825,20 @@ namespace pelsaDexManaged
                     *elemcount = i; // allow to return number of objects in the gui
                 }
             } // end try
-            catch (System.ApplicationException applicationEx1)
+            catch (System.ApplicationException applicationEx)
             {
-                applicationEx = applicationEx1;
                 messagePrefix = "Application Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
                 exceptionMessageString = BuildExceptionString(applicationEx, messagePrefix);
                 *errorvalue = -1;
             }
-            catch (Microsoft.SqlServer.Management.Smo.SmoException smoEx1)
+            catch (Microsoft.SqlServer.Management.Smo.SmoException smoEx)
             {
-                smoEx = smoEx1;
                 messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
                 exceptionMessageString = BuildExceptionString(smoEx, messagePrefix);
                 *errorvalue = -2;
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                ex = ex1;
                 messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
                 exceptionMessageString = BuildExceptionString(ex, messagePrefix);
                 *errorvalue = -3;
@@ -875,8 +852,7 @@ namespace pelsaDexManaged
                 }
             }
 
-            string retstr = exceptionMessageString;
-            return retstr;
+            return (exceptionMessageString);
         }  // end create -  GetSubscriptionStatus
 
         /// <summary>
@@ -905,23 +881,23 @@ namespace pelsaDexManaged
             szAux = (char*)pMsg.ToPointer();
 
             // Size in bytes: two per character plus the terminator, then doubled. Example: "abc"
-            // gives 3*2+2 = 8, then 16. Values above 0x7fffffffffffffff are clamped to the maximum
+            // gives 3*2+2 = 8, then 16. Values above long.MaxValue are clamped to the maximum
             // instead of overflowing when doubled.
             size = ((Module1.wcslen(szAux) * 2) + 2);
-            if (size <= 0x7fffffffffffffff)
+            if (size <= long.MaxValue)
             {
                 size = size * 2;
             }
             else
             {
-                size = 0xffffffffffffffff;
+                size = ulong.MaxValue;
             }
             returnsz = (char*)Module1.AllocateNativeBuffer((uint)size);
 
             Module1.wcscpy_s(returnsz, (Module1.wcslen(szAux) * 2), szAux);
 
             // The HGlobal copy is freed only after wcscpy_s has copied it into returnsz.
-            System.Runtime.InteropServices.Marshal.FreeHGlobal((IntPtr)szAux);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(pMsg);
 
             return returnsz;
         }
@@ -937,16 +913,12 @@ namespace pelsaDexManaged
             string szDatabaseUIDMaster_str = null;
             string szDatabasePWDMaster_str = null;
             string szMasterServerName_str = null;
-            bool bUseWindowSlave_str;
             string szSlaveServerName_str = null;
             string szSlaveServerLogon_str = null;
             string szSlaveServerPassword_str = null;
             string exceptionMessageString = null;
-            Microsoft.SqlServer.Management.Smo.SmoException smoEx = null;
-            Exception ex = null;
 
 
-            bUseWindowSlave_str = false;
             szSlaveServerName_str = null;
             szSlaveServerLogon_str = null;
             szSlaveServerPassword_str = null;
@@ -954,7 +926,6 @@ namespace pelsaDexManaged
             szDatabaseUIDMaster_str = new string(szDatabaseUIDMaster);
             szDatabasePWDMaster_str = new string(szDatabasePWDMaster);
             szMasterServerName_str = new string(szMasterServerName);
-            bUseWindowSlave_str = bUseWindowsAuthenticationSlave;
             szSlaveServerName_str = new string(szSlaveServerName);
             szSlaveServerLogon_str = new string(szSlaveServerLogon);
             szSlaveServerPassword_str = new string(szSlaveServerPassword);
@@ -990,7 +961,7 @@ namespace pelsaDexManaged
                     throw new Exception(string.Format("Could not create Slave Server Connection object"));
                 }
 
-                if (bUseWindowSlave_str == true)
+                if (bUseWindowsAuthenticationSlave == true)
                 {
                     slaveServerConn.LoginSecure = true;
                 }
@@ -1003,17 +974,15 @@ namespace pelsaDexManaged
 
                 slaveServerConn.Connect();
             }
-            catch (Microsoft.SqlServer.Management.Smo.SmoException smoEx1)
+            catch (Microsoft.SqlServer.Management.Smo.SmoException smoEx)
             {
-                smoEx = smoEx1;
                 // -1 for SMO failures, -2 otherwise. A null return with 0 means both connected.
                 messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::TestReplicationConnection() : ";
                 exceptionMessageString = BuildExceptionString(smoEx, messagePrefix);
                 *errorvalue = -1;
             }
-            catch (System.Exception ex1)
+            catch (System.Exception ex)
             {
-                ex = ex1;
                 messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::TestReplicationConnection() : ";
                 exceptionMessageString = BuildExceptionString(ex, messagePrefix);
                 *errorvalue = -2;
