@@ -67,45 +67,45 @@ namespace pelsaDexManaged
 		/// </summary>
 		private string BuildExceptionString(Exception ex, string msgStr)
 		{
-			string text = null;
-			Exception ex2 = null;
-			text = msgStr;
-			string text2 = text;
-			text = text2 + ex.Message;
-			ex2 = ex.InnerException;
-			if (ex2 != null)
+			string exceptionMessageString = null;
+			Exception innerEx = null;
+			exceptionMessageString = msgStr;
+			string text2 = exceptionMessageString;
+			exceptionMessageString = text2 + ex.Message;
+			innerEx = ex.InnerException;
+			if (innerEx != null)
 			{
-				text = text + ex2.Message;
-				while (object.ReferenceEquals(ex2.InnerException, null) != true)
+				exceptionMessageString = exceptionMessageString + innerEx.Message;
+				while (object.ReferenceEquals(innerEx.InnerException, null) != true)
 				{
-					string text3 = text;
-					text = text3 + ex2.InnerException.Message;
-					ex2 = ex2.InnerException;
+					string text3 = exceptionMessageString;
+					exceptionMessageString = text3 + innerEx.InnerException.Message;
+					innerEx = innerEx.InnerException;
 				}
 			}
-			string result = text;
+			string result = exceptionMessageString;
 			return result;
 		}
 
 		private string BuildExceptionString(SmoException ex, string msgStr)
 		{
-			string text = null;
-			Exception ex2 = null;
-			text = msgStr;
-			string text2 = text;
-			text = text2 + ex.Message;
-			ex2 = ex.InnerException;
-			if (ex2 != null)
+			string exceptionMessageString = null;
+			Exception innerEx = null;
+			exceptionMessageString = msgStr;
+			string text2 = exceptionMessageString;
+			exceptionMessageString = text2 + ex.Message;
+			innerEx = ex.InnerException;
+			if (innerEx != null)
 			{
-				text = text + ex2.Message;
-				while (object.ReferenceEquals(ex2.InnerException, null) != true)
+				exceptionMessageString = exceptionMessageString + innerEx.Message;
+				while (object.ReferenceEquals(innerEx.InnerException, null) != true)
 				{
-					string text3 = text;
-					text = text3 + ex2.InnerException.Message;
-					ex2 = ex2.InnerException;
+					string text3 = exceptionMessageString;
+					exceptionMessageString = text3 + innerEx.InnerException.Message;
+					innerEx = innerEx.InnerException;
 				}
 			}
-			string result = text;
+			string result = exceptionMessageString;
 			return result;
 		}
 
@@ -148,20 +148,20 @@ namespace pelsaDexManaged
 		public unsafe string DeleteSubscription([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* pwzDBName, char* szMasterServerName, char* szSubscriptionName, int* error)
 		{
 			bool flag = bUseWindowsAuthenticationMaster;
-			string text = null;
-			text = new string(szDatabaseUIDMaster);
-			string text2 = null;
-			text2 = new string(szDatabasePWDMaster);
-			string text3 = null;
-			text3 = new string(pwzDBName);
-			string text4 = null;
-			text4 = new string(szMasterServerName);
-			string text5 = null;
-			text5 = new string(szSubscriptionName);
-			string text6 = null;
-			text6 = text3 + PUBLICATION_NAME_POSTFIX;
+			string szDatabaseUIDMaster_str = null;
+			szDatabaseUIDMaster_str = new string(szDatabaseUIDMaster);
+			string szDatabasePWDMaster_str = null;
+			szDatabasePWDMaster_str = new string(szDatabasePWDMaster);
+			string m_pwzDBName = null;
+			m_pwzDBName = new string(pwzDBName);
+			string m_szMasterServerName = null;
+			m_szMasterServerName = new string(szMasterServerName);
+			string m_szSubscriptionName = null;
+			m_szSubscriptionName = new string(szSubscriptionName);
+			string szPubName = null;
+			szPubName = m_pwzDBName + PUBLICATION_NAME_POSTFIX;
 			string result = null;
-			string text7 = null;
+			string messagePrefix = null;
 			TransSubscription transSubscription = null;
 			SmoException ex = null;
 			Exception ex2 = null;
@@ -171,13 +171,13 @@ namespace pelsaDexManaged
 				// A single trailing newline is removed from the subscriber name, as produced by
 				// the newline-separated list from GetSubscriptionList. A newline anywhere else
 				// leaves the name unchanged.
-				int num = text5.IndexOf("\n");
-				int length = text5.Length;
-				if (num == length - 1)
+				int newlineIndex = m_szSubscriptionName.IndexOf("\n");
+				int length = m_szSubscriptionName.Length;
+				if (newlineIndex == length - 1)
 				{
-					text5 = text5.Substring(0, length - 1);
+					m_szSubscriptionName = m_szSubscriptionName.Substring(0, length - 1);
 				}
-				publisherConn = new ServerConnection(text4);
+				publisherConn = new ServerConnection(m_szMasterServerName);
 				if (publisherConn == null)
 				{
 					object[] args = checked(new object[0]);
@@ -190,8 +190,8 @@ namespace pelsaDexManaged
 				else
 				{
 					publisherConn.LoginSecure = false;
-					publisherConn.Login = text;
-					publisherConn.Password = text2;
+					publisherConn.Login = szDatabaseUIDMaster_str;
+					publisherConn.Password = szDatabasePWDMaster_str;
 				}
 				if (!publisherConn.IsOpen)
 				{
@@ -204,10 +204,10 @@ namespace pelsaDexManaged
 					throw new Exception(string.Format("Could not create TransSubscription object", args2));
 				}
 				transSubscription.ConnectionContext = publisherConn;
-				transSubscription.SubscriberName = text5;
-				transSubscription.PublicationName = text6;
+				transSubscription.SubscriberName = m_szSubscriptionName;
+				transSubscription.PublicationName = szPubName;
 				transSubscription.SubscriptionDBName = SUBSCRIPTION_DB_NAME;
-				transSubscription.DatabaseName = text3;
+				transSubscription.DatabaseName = m_pwzDBName;
 				// Remove runs only if the subscription exists on the publisher. A missing
 				// subscription is reported as a general error (-2), not treated as success.
 				if (transSubscription.IsExistingObject)
@@ -217,28 +217,28 @@ namespace pelsaDexManaged
 				else
 				{
 					object[] array = new object[7];
-					array[0] = text6;
-					array[1] = text5;
-					array[2] = text4;
-					array[3] = text5;
-					array[4] = text6;
+					array[0] = szPubName;
+					array[1] = m_szSubscriptionName;
+					array[2] = m_szMasterServerName;
+					array[3] = m_szSubscriptionName;
+					array[4] = szPubName;
 					array[5] = SUBSCRIPTION_DB_NAME;
-					array[6] = text3;
+					array[6] = m_pwzDBName;
 					throw new Exception(string.Format("The subscription to {0} does not exist on {1} - m_szMasterServerName = {2} - m_szSubscriptionName = {3} - m_szPublicationName = {4} - SUBSCRIPTION_DB_NAME = {5} - m_szDBName = {6}", array));
 				}
 			}
 			catch (SmoException ex3)
 			{
 				ex = ex3;
-				text7 = "SMO Exception from pelsaDexManaged::scManagedReplication::DeleteSubscription() : ";
-				result = BuildExceptionString(ex, text7);
+				messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::DeleteSubscription() : ";
+				result = BuildExceptionString(ex, messagePrefix);
 				*error = -1;
 			}
 			catch (Exception ex4)
 			{
 				ex2 = ex4;
-				text7 = "General Exception from pelsaDexManaged::scManagedReplication::DeleteSubscription() : ";
-				result = BuildExceptionString(ex2, text7);
+				messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::DeleteSubscription() : ";
+				result = BuildExceptionString(ex2, messagePrefix);
 				*error = -2;
 			}
 			finally
@@ -261,23 +261,24 @@ namespace pelsaDexManaged
 		public unsafe string CleanupSubscription([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* pwzDBName, char* szMasterServerName, char* szSubscriptionName, int* error)
 		{
 			bool flag = bUseWindowsAuthenticationMaster;
-			string text = null;
-			text = new string(szDatabaseUIDMaster);
-			string text2 = null;
-			text2 = new string(szDatabasePWDMaster);
-			string text3 = null;
-			text3 = new string(pwzDBName);
-			string text4 = null;
-			text4 = new string(szMasterServerName);
-			string text5 = null;
-			text5 = new string(szSubscriptionName);
-			string text6 = null;
-			text6 = text3 + PUBLICATION_NAME_POSTFIX;
-			string text7 = "";
+			string szDatabaseUIDMaster_str = null;
+			szDatabaseUIDMaster_str = new string(szDatabaseUIDMaster);
+			string szDatabasePWDMaster_str = null;
+			szDatabasePWDMaster_str = new string(szDatabasePWDMaster);
+			string m_pwzDBName = null;
+			m_pwzDBName = new string(pwzDBName);
+			string m_szMasterServerName = null;
+			m_szMasterServerName = new string(szMasterServerName);
+			string m_szSubscriptionName = null;
+			m_szSubscriptionName = new string(szSubscriptionName);
+			string szPubName = null;
+			szPubName = m_pwzDBName + PUBLICATION_NAME_POSTFIX;
+			string publisher_str = "";
 			string result = null;
 			Server server = null;
-			string text8 = null;
-			Server server2 = null;
+			string TSQLstring = null;
+			string messagePrefix = null;
+			Server slaveServer = null;
 			SmoException ex = null;
 			Exception ex2 = null;
 			*error = 0;
@@ -285,7 +286,7 @@ namespace pelsaDexManaged
 			{
 				// This connection gets no login settings, so it uses the ServerConnection default
 				// authentication whatever the flag says.
-				publisherConn = new ServerConnection(text5);
+				publisherConn = new ServerConnection(m_szSubscriptionName);
 				if (publisherConn == null)
 				{
 					object[] args = checked(new object[0]);
@@ -299,13 +300,13 @@ namespace pelsaDexManaged
 				}
 				// The publisher name is NetName, plus \InstanceName for a named instance, because
 				// this is the form sp_subscription_cleanup is given here.
-				text7 = server.NetName;
+				publisher_str = server.NetName;
 				if (!string.IsNullOrEmpty(server.InstanceName))
 				{
-					text7 += "\\";
-					text7 += server.InstanceName;
+					publisher_str += "\\";
+					publisher_str += server.InstanceName;
 				}
-				slaveServerConn = new ServerConnection(text4);
+				slaveServerConn = new ServerConnection(m_szMasterServerName);
 				if (slaveServerConn == null)
 				{
 					object[] args3 = checked(new object[0]);
@@ -318,41 +319,41 @@ namespace pelsaDexManaged
 				else
 				{
 					slaveServerConn.LoginSecure = false;
-					slaveServerConn.Login = text;
-					slaveServerConn.Password = text2;
+					slaveServerConn.Login = szDatabaseUIDMaster_str;
+					slaveServerConn.Password = szDatabasePWDMaster_str;
 				}
 				if (!slaveServerConn.IsOpen)
 				{
 					slaveServerConn.Connect();
 				}
-				server2 = new Server(slaveServerConn);
-				if (server2 == null)
+				slaveServer = new Server(slaveServerConn);
+				if (slaveServer == null)
 				{
 					object[] args4 = checked(new object[0]);
 					throw new Exception(string.Format("Could not create Slave Server object", args4));
 				}
-				text8 = "use sccore";
-				server2.ConnectionContext.ExecuteNonQuery(text8);
+				TSQLstring = "use sccore";
+				slaveServer.ConnectionContext.ExecuteNonQuery(TSQLstring);
 				// Single quotes in the server, database and publication names are doubled so each
 				// name stays one string literal in the statement.
-				text8 = "exec sp_subscription_cleanup '" + (text7 ?? string.Empty).Replace("'", "''");
-				text8 += "', '" + text3.Replace("'", "''") + "', '" + text6.Replace("'", "''") + "'";
-				server2.ConnectionContext.ExecuteNonQuery(text8);
-				text8 = "go";
-				server2.ConnectionContext.ExecuteNonQuery(text8);
+				TSQLstring = "exec sp_subscription_cleanup '" + (publisher_str ?? string.Empty).Replace("'", "''");
+				TSQLstring += "', '" + m_pwzDBName.Replace("'", "''") + "', '" + szPubName.Replace("'", "''") + "'";
+				slaveServer.ConnectionContext.ExecuteNonQuery(TSQLstring);
+				TSQLstring = "go";
+				slaveServer.ConnectionContext.ExecuteNonQuery(TSQLstring);
 			}
 			catch (SmoException ex3)
 			{
 				ex = ex3;
-				text8 = "SMO Exception from pelsaDexManaged::scManagedReplication::CleanupSubscription() : ";
-				result = BuildExceptionString(ex, text8);
+				messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::CleanupSubscription() : ";
+				result = BuildExceptionString(ex, messagePrefix);
 				*error = -1;
 			}
 			catch (Exception ex4)
 			{
 				ex2 = ex4;
-				text8 = "General Exception from pelsaDexManaged::scManagedReplication::CleanupSubscription() : ";
-				result = BuildExceptionString(ex2, text8);
+				messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::CleanupSubscription() : ";
+				result = BuildExceptionString(ex2, messagePrefix);
 				*error = -2;
 			}
 			finally
@@ -378,22 +379,22 @@ namespace pelsaDexManaged
 		public unsafe string GetSubscriptionList([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthentication, char* szDatabaseUID, char* szDatabasePWD, char* szMasterServerName, char* pwzDBName, int* pBufferLength, int* nListCount)
 		{
 			bool bWindowsAuth = bUseWindowsAuthentication;
-			string text = null;
-			text = new string(szMasterServerName);
-			string text2 = null;
-			text2 = new string(szDatabaseUID);
-			string password = null;
-			password = new string(szDatabasePWD);
-			string text3 = null;
-			text3 = new string(pwzDBName);
-			string text4 = null;
-			text4 = text3 + PUBLICATION_NAME_POSTFIX;
+			string szMasterServerName_str = null;
+			szMasterServerName_str = new string(szMasterServerName);
+			string szDatabaseUID_str = null;
+			szDatabaseUID_str = new string(szDatabaseUID);
+			string szDatabasePWD_str = null;
+			szDatabasePWD_str = new string(szDatabasePWD);
+			string m_pwzDBName = null;
+			m_pwzDBName = new string(pwzDBName);
+			string szPubName = null;
+			szPubName = m_pwzDBName + PUBLICATION_NAME_POSTFIX;
 			string result = null;
-			string text5 = null;
+			string messagePrefix = null;
 			*nListCount = 0;
 			try
 			{
-				publisherConn = new ServerConnection(text);
+				publisherConn = new ServerConnection(szMasterServerName_str);
 				if (publisherConn == null)
 				{
 					object[] args = checked(new object[0]);
@@ -407,8 +408,8 @@ namespace pelsaDexManaged
 				else
 				{
 					publisherConn.LoginSecure = false;
-					publisherConn.Login = text2;
-					publisherConn.Password = password;
+					publisherConn.Login = szDatabaseUID_str;
+					publisherConn.Password = szDatabasePWD_str;
 				}
 				publisherConn.Connect();
 				publication = new TransPublication();
@@ -417,7 +418,7 @@ namespace pelsaDexManaged
 					object[] args2 = checked(new object[0]);
 					throw new Exception(string.Format("Could not create TransPublication object", args2));
 				}
-				publication.Name = text4;
+				publication.Name = szPubName;
 				publication.DatabaseName = PUBLICATION_DB_NAME_G2;
 				publication.ConnectionContext = publisherConn;
 				if (publication.IsExistingObject)
@@ -437,22 +438,22 @@ namespace pelsaDexManaged
 				// a general error (-2) instead of an empty list.
 				if (*nListCount == 0)
 				{
-					throw new Exception(string.Format("GetSubscriptionList(): There are no subscriptions in the publication '{0}' on {1}.", text4, text));
+					throw new Exception(string.Format("GetSubscriptionList(): There are no subscriptions in the publication '{0}' on {1}.", szPubName, szMasterServerName_str));
 				}
 			}
 			catch (SmoException ex)
 			{
 				SmoException ex2 = ex;
-				text5 = "SMO Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionList() : ";
-				result = BuildExceptionString(ex2, text5);
+				messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionList() : ";
+				result = BuildExceptionString(ex2, messagePrefix);
 				*pBufferLength = -1;
 				*nListCount = -1;
 			}
 			catch (Exception ex3)
 			{
 				Exception ex4 = ex3;
-				text5 = "General Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionList() : ";
-				result = BuildExceptionString(ex4, text5);
+				messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionList() : ";
+				result = BuildExceptionString(ex4, messagePrefix);
 				*pBufferLength = -2;
 				*nListCount = -2;
 			}
@@ -474,30 +475,30 @@ namespace pelsaDexManaged
 		public unsafe string GetSubscriptionStatus([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* szMasterServerName, char* szSlaveServerName, ref SSubscriptionStatusRecord2[] statusrecord, int* elemcount, int* errorvalue)
 		{
 			bool bWindowsAuthMaster = bUseWindowsAuthenticationMaster;
-			string text = null;
-			text = new string(szDatabaseUIDMaster);
-			string text2 = null;
-			text2 = new string(szDatabasePWDMaster);
-			string text3 = null;
-			text3 = new string(szMasterServerName);
-			string text4 = null;
-			string text5 = null;
-			text5 = new string(szSlaveServerName);
-			string text6 = null;
-			string text7 = "";
+			string szDatabaseUIDMaster_str = null;
+			szDatabaseUIDMaster_str = new string(szDatabaseUIDMaster);
+			string szDatabasePWDMaster_str = null;
+			szDatabasePWDMaster_str = new string(szDatabasePWDMaster);
+			string szMasterServerName_str = null;
+			szMasterServerName_str = new string(szMasterServerName);
+			string publisherServerName = null;
+			string szSlaveServerName_str = null;
+			szSlaveServerName_str = new string(szSlaveServerName);
+			string result = null;
+			string distDBName = "";
 			ServerConnection serverConnection = null;
 			PublicationMonitor publicationMonitor = null;
 			Server server = null;
-			string text8 = null;
+			string messagePrefix = null;
 			DataSet dataSet = null;
-			int num = 0;
+			int i = 0;
 			ApplicationException ex = null;
 			SmoException ex2 = null;
 			Exception ex3 = null;
 			*errorvalue = 0;
 			try
 			{
-				if (string.IsNullOrEmpty(text3))
+				if (string.IsNullOrEmpty(szMasterServerName_str))
 				{
 					object[] args = checked(new object[0]);
 					throw new Exception(string.Format("Master Server name is empty !", args));
@@ -512,11 +513,11 @@ namespace pelsaDexManaged
 				}
 				// A subscriber name filter is only allowed when one record is requested, because
 				// the filtered match is always written to slot 0.
-				if (*elemcount > 1 && !string.IsNullOrEmpty(text5))
+				if (*elemcount > 1 && !string.IsNullOrEmpty(szSlaveServerName_str))
 				{
-					throw new Exception(string.Format("Elemcount cannot be greater than 1 and slave server name is not null ({0})", text3));
+					throw new Exception(string.Format("Elemcount cannot be greater than 1 and slave server name is not null ({0})", szMasterServerName_str));
 				}
-				serverConnection = new ServerConnection(text3);
+				serverConnection = new ServerConnection(szMasterServerName_str);
 				if (serverConnection == null)
 				{
 					object[] args3 = checked(new object[0]);
@@ -529,8 +530,8 @@ namespace pelsaDexManaged
 				else
 				{
 					serverConnection.LoginSecure = false;
-					serverConnection.Login = text;
-					serverConnection.Password = text2;
+					serverConnection.Login = szDatabaseUIDMaster_str;
+					serverConnection.Password = szDatabasePWDMaster_str;
 				}
 				serverConnection.Connect();
 				server = new Server(serverConnection);
@@ -541,11 +542,11 @@ namespace pelsaDexManaged
 				}
 				// The publisher name passed to the monitor is built as NetName or
 				// NetName\InstanceName, so a named instance is matched as well as a default one.
-				text4 = server.NetName;
+				publisherServerName = server.NetName;
 				if (!string.IsNullOrEmpty(server.InstanceName))
 				{
-					text4 += "\\";
-					text4 += server.InstanceName;
+					publisherServerName += "\\";
+					publisherServerName += server.InstanceName;
 				}
 				// The standard distribution database name is tried first and SCDistribution
 				// second. Whichever one loads its properties names the distributor that the
@@ -558,7 +559,7 @@ namespace pelsaDexManaged
 				}
 				if (distributionDB.LoadProperties())
 				{
-					text7 = OLD_DISTRIBUTIONDATABASENAME;
+					distDBName = OLD_DISTRIBUTIONDATABASENAME;
 					distributionDB = null;
 				}
 				else
@@ -570,7 +571,7 @@ namespace pelsaDexManaged
 					}
 					if (distributionDB.LoadProperties())
 					{
-						text7 = DISTRIBUTIONDATABASENAME;
+						distDBName = DISTRIBUTIONDATABASENAME;
 						distributionDB = null;
 					}
 					else
@@ -578,13 +579,13 @@ namespace pelsaDexManaged
 						throw new ApplicationException(string.Format("The distribution database '{0}' or '{1}' does not exist.", OLD_DISTRIBUTIONDATABASENAME, DISTRIBUTIONDATABASENAME));
 					}
 				}
-				publicationMonitor = new PublicationMonitor(PUBLICATION_DB_NAME, text7, text4, PUBLICATION_DB_NAME_G2, serverConnection);
+				publicationMonitor = new PublicationMonitor(PUBLICATION_DB_NAME, distDBName, publisherServerName, PUBLICATION_DB_NAME_G2, serverConnection);
 				if (publicationMonitor == null || !publicationMonitor.LoadProperties())
 				{
-					throw new Exception(string.Format("The Publisher Name '{0}' was not defined correctly or the publication does not exist.", text3));
+					throw new Exception(string.Format("The Publisher Name '{0}' was not defined correctly or the publication does not exist.", szMasterServerName_str));
 				}
 				dataSet = publicationMonitor.EnumSubscriptions2(SubscriptionResultOption.AllSubscriptions);
-				num = 0;
+				i = 0;
 				foreach (DataTable dataTable in dataSet.Tables)
 				{
 					foreach (DataRow dataRow in dataTable.Rows)
@@ -595,10 +596,10 @@ namespace pelsaDexManaged
 						// to case.
 						if (*elemcount == 1)
 						{
-							if (!string.IsNullOrEmpty(text5))
+							if (!string.IsNullOrEmpty(szSlaveServerName_str))
 							{
 								string subscriberName = (string)dataRow[2];
-								if (string.Compare(text5, subscriberName, true) != 0)
+								if (string.Compare(szSlaveServerName_str, subscriberName, true) != 0)
 								{
 									continue;
 								}
@@ -607,110 +608,110 @@ namespace pelsaDexManaged
 						// Once the caller's capacity is reached, rows that the filter above keeps are
 						// still counted but not written, so the final count shows how many such rows
 						// really exist even though the array holds at most *elemcount entries.
-						if (num >= *elemcount)
+						if (i >= *elemcount)
 						{
-							num++;
+							i++;
 							continue;
 						}
-						statusrecord[num].status = (int)dataRow[0];
-						statusrecord[num].warning = (int)dataRow[1];
-						statusrecord[num].subscriber = (string)dataRow[2];
-						statusrecord[num].subscriber_db = (string)dataRow[3];
-						statusrecord[num].publication = (string)dataRow[5];
-						statusrecord[num].publication_type = (int)dataRow[6];
-						statusrecord[num].subtype = (int)dataRow[7];
+						statusrecord[i].status = (int)dataRow[0];
+						statusrecord[i].warning = (int)dataRow[1];
+						statusrecord[i].subscriber = (string)dataRow[2];
+						statusrecord[i].subscriber_db = (string)dataRow[3];
+						statusrecord[i].publication = (string)dataRow[5];
+						statusrecord[i].publication_type = (int)dataRow[6];
+						statusrecord[i].subtype = (int)dataRow[7];
 						// Latency can be DBNull. In that case the record keeps its previous
 						// latency value instead of being cleared.
 						if (dataRow[8] != null && dataRow[8] != DBNull.Value)
 						{
-							statusrecord[num].latency = (int)dataRow[8];
+							statusrecord[i].latency = (int)dataRow[8];
 						}
-						statusrecord[num].latencythreshold = (int)dataRow[9];
+						statusrecord[i].latencythreshold = (int)dataRow[9];
 						// Publication type 2 rows carry the agent-not-running and merge agent
 						// columns. For other types those fields of the record keep whatever the
 						// caller's array already held.
-						if (statusrecord[num].publication_type == 2)
+						if (statusrecord[i].publication_type == 2)
 						{
-							statusrecord[num].agentnotrunning = (int)dataRow[10];
-							statusrecord[num].agentnotrunningthreshold = (int)dataRow[11];
+							statusrecord[i].agentnotrunning = (int)dataRow[10];
+							statusrecord[i].agentnotrunningthreshold = (int)dataRow[11];
 						}
-						statusrecord[num].timetoexpiration = (int)dataRow[12];
-						statusrecord[num].expirationthreshold = (int)dataRow[13];
+						statusrecord[i].timetoexpiration = (int)dataRow[12];
+						statusrecord[i].expirationthreshold = (int)dataRow[13];
 						if (dataRow[14] != null && dataRow[14] != DBNull.Value)
 						{
-							statusrecord[num].last_distsync = (DateTime)dataRow[14];
+							statusrecord[i].last_distsync = (DateTime)dataRow[14];
 						}
-						statusrecord[num].distribution_agentname = (string)dataRow[15];
-						if (statusrecord[num].publication_type == 2)
+						statusrecord[i].distribution_agentname = (string)dataRow[15];
+						if (statusrecord[i].publication_type == 2)
 						{
-							statusrecord[num].mergeagentname = (string)dataRow[16];
-							statusrecord[num].mergesubscriptionfriendlyname = (string)dataRow[17];
-							statusrecord[num].mergeagentlocation = (string)dataRow[18];
-							statusrecord[num].mergeconnectiontype = (int)dataRow[19];
-							statusrecord[num].mergePerformance = (int)dataRow[20];
-							statusrecord[num].mergerunspeed = (float)dataRow[21];
-							statusrecord[num].mergerunduration = (int)dataRow[22];
+							statusrecord[i].mergeagentname = (string)dataRow[16];
+							statusrecord[i].mergesubscriptionfriendlyname = (string)dataRow[17];
+							statusrecord[i].mergeagentlocation = (string)dataRow[18];
+							statusrecord[i].mergeconnectiontype = (int)dataRow[19];
+							statusrecord[i].mergePerformance = (int)dataRow[20];
+							statusrecord[i].mergerunspeed = (float)dataRow[21];
+							statusrecord[i].mergerunduration = (int)dataRow[22];
 						}
-						statusrecord[num].monitorranking = (int)dataRow[23];
+						statusrecord[i].monitorranking = (int)dataRow[23];
 						// This 16-byte buffer is replaced at once by the array read from the row,
 						// so the record ends up holding the row's byte array whatever its length.
-						statusrecord[num].distributionagentjobid = new byte[16];
-						statusrecord[num].distributionagentjobid = (byte[])dataRow[24];
-						if (statusrecord[num].publication_type == 2)
+						statusrecord[i].distributionagentjobid = new byte[16];
+						statusrecord[i].distributionagentjobid = (byte[])dataRow[24];
+						if (statusrecord[i].publication_type == 2)
 						{
-							statusrecord[num].mergeagentjobid = new byte[16];
-							statusrecord[num].mergeagentjobid = (byte[])dataRow[25];
+							statusrecord[i].mergeagentjobid = new byte[16];
+							statusrecord[i].mergeagentjobid = (byte[])dataRow[25];
 						}
-						statusrecord[num].distributionagentid = (int)dataRow[26];
-						statusrecord[num].distributionagentprofileid = (int)dataRow[27];
-						if (statusrecord[num].publication_type == 2)
+						statusrecord[i].distributionagentid = (int)dataRow[26];
+						statusrecord[i].distributionagentprofileid = (int)dataRow[27];
+						if (statusrecord[i].publication_type == 2)
 						{
-							statusrecord[num].mergeagentid = (int)dataRow[28];
-							statusrecord[num].mergeagentprofileid = (int)dataRow[29];
+							statusrecord[i].mergeagentid = (int)dataRow[28];
+							statusrecord[i].mergeagentprofileid = (int)dataRow[29];
 						}
-						num++;
+						i++;
 					}
 				}
 				// When the number of rows read differs from the requested count, *elemcount is set
 				// to the real count. The exception is raised only on the first mismatch after a
 				// matching call, and later mismatches only update the count until a matching call
 				// resets the flag.
-				if (num != *elemcount)
+				if (i != *elemcount)
 				{
 					if (!countMismatchReported)
 					{
-						int num2 = *elemcount;
-						*elemcount = num;
+						int returnElemCount = *elemcount;
+						*elemcount = i;
 						countMismatchReported = true;
-						throw new Exception(string.Format("No. of registered replication(s) in FenreVo DB ({0}) does not match the actual count af Subscriptions ({1}) to the Publication: 'sccoreTrans'", num2, num));
+						throw new Exception(string.Format("No. of registered replication(s) in FenreVo DB ({0}) does not match the actual count af Subscriptions ({1}) to the Publication: 'sccoreTrans'", returnElemCount, i));
 					}
-					*elemcount = num;
+					*elemcount = i;
 				}
 				else
 				{
 					countMismatchReported = false;
-					*elemcount = num;
+					*elemcount = i;
 				}
 			}
 			catch (ApplicationException ex4)
 			{
 				ex = ex4;
-				text8 = "Application Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
-				text6 = BuildExceptionString(ex, text8);
+				messagePrefix = "Application Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
+				result = BuildExceptionString(ex, messagePrefix);
 				*errorvalue = -1;
 			}
 			catch (SmoException ex5)
 			{
 				ex2 = ex5;
-				text8 = "SMO Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
-				text6 = BuildExceptionString(ex2, text8);
+				messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
+				result = BuildExceptionString(ex2, messagePrefix);
 				*errorvalue = -2;
 			}
 			catch (Exception ex6)
 			{
 				ex3 = ex6;
-				text8 = "General Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
-				text6 = BuildExceptionString(ex3, text8);
+				messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
+				result = BuildExceptionString(ex3, messagePrefix);
 				*errorvalue = -3;
 			}
 			finally
@@ -720,7 +721,7 @@ namespace pelsaDexManaged
 					serverConnection.Disconnect();
 				}
 			}
-			return text6;
+			return result;
 		}
 
 		/// <summary>
@@ -730,7 +731,7 @@ namespace pelsaDexManaged
 		public unsafe char* ConvertToUnmanagedString(string msg)
 		{
 			char* ptr = null;
-			uint num = 0u;
+			uint bufferSize = 0u;
 			char* result;
 			if (string.IsNullOrEmpty(msg))
 			{
@@ -738,8 +739,8 @@ namespace pelsaDexManaged
 			}
 			else
 			{
-				IntPtr intPtr = Marshal.StringToHGlobalUni(msg);
-				char* uniString = (char*)intPtr.ToPointer();
+				IntPtr pMsg = Marshal.StringToHGlobalUni(msg);
+				char* uniString = (char*)pMsg.ToPointer();
 				uint stringLength = 0u;
 				while (uniString[stringLength] != '\0')
 				{
@@ -748,23 +749,23 @@ namespace pelsaDexManaged
 				// The buffer size is the character count times 2 plus 2 for the terminator, and
 				// then doubled. For 10 characters that gives 22, allocated as 44 bytes. A size
 				// above int.MaxValue is capped at uint.MaxValue before allocation.
-				num = stringLength * 2u + 2u;
-				uint num2;
-				if (num <= 2147483647u)
+				bufferSize = stringLength * 2u + 2u;
+				uint requestSize;
+				if (bufferSize <= 2147483647u)
 				{
-					num2 = num * 2u;
+					requestSize = bufferSize * 2u;
 				}
 				else
 				{
-					num2 = uint.MaxValue;
+					requestSize = uint.MaxValue;
 				}
-				ptr = (char*)Marshal.AllocHGlobal(new IntPtr((long)num2)).ToPointer();
+				ptr = (char*)Marshal.AllocHGlobal(new IntPtr((long)requestSize)).ToPointer();
 				// The loop uses <= so the terminating zero is copied too.
 				for (uint i = 0u; i <= stringLength; i++)
 				{
 					ptr[i] = uniString[i];
 				}
-				Marshal.FreeHGlobal(intPtr);
+				Marshal.FreeHGlobal(pMsg);
 				result = ptr;
 			}
 			return result;
@@ -777,19 +778,19 @@ namespace pelsaDexManaged
 		public unsafe string TestReplicationConnection([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* szMasterServerName, [MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationSlave, char* szSlaveServerName, char* szSlaveServerLogon, char* szSlaveServerPassword, int* errorvalue)
 		{
 			bool flag = bUseWindowsAuthenticationMaster;
-			string text = null;
-			text = new string(szDatabaseUIDMaster);
-			string text2 = null;
-			text2 = new string(szDatabasePWDMaster);
-			string text3 = null;
-			text3 = new string(szMasterServerName);
+			string szDatabaseUIDMaster_str = null;
+			szDatabaseUIDMaster_str = new string(szDatabaseUIDMaster);
+			string szDatabasePWDMaster_str = null;
+			szDatabasePWDMaster_str = new string(szDatabasePWDMaster);
+			string szMasterServerName_str = null;
+			szMasterServerName_str = new string(szMasterServerName);
 			bool flag2 = bUseWindowsAuthenticationSlave;
-			string text5 = null;
-			text5 = new string(szSlaveServerName);
-			string text6 = null;
-			text6 = new string(szSlaveServerName);
-			string text7 = null;
-			text7 = new string(szSlaveServerPassword);
+			string szSlaveServerName_str = null;
+			szSlaveServerName_str = new string(szSlaveServerName);
+			string szSlaveServerLogon_str = null;
+			szSlaveServerLogon_str = new string(szSlaveServerName);
+			string szSlaveServerPassword_str = null;
+			szSlaveServerPassword_str = new string(szSlaveServerPassword);
 			string result = null;
 			return result;
 		}

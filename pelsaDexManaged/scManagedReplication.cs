@@ -265,7 +265,7 @@ namespace pelsaDexManaged
 
         public unsafe string CleanupSubscription([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* pwzDBName, char* szMasterServerName, char* szSubscriptionName, int* error)
         {
-            string subscriber_str;
+            string publisher_str;
             string szPubName;
             string szDatabaseUIDMaster_str;
             string szDatabasePWDMaster_str;
@@ -275,7 +275,7 @@ namespace pelsaDexManaged
             string exceptionMessageString;
             string messagePrefix = null;
 
-            subscriber_str = "";
+            publisher_str = "";
             szPubName = null;
             exceptionMessageString = null;
 
@@ -291,14 +291,14 @@ namespace pelsaDexManaged
             m_szSubscriptionName = new string(szSubscriptionName);
             szPubName = m_pwzDBName + PUBLICATION_NAME_POSTFIX;
 
-            subscriber_str = "";
+            publisher_str = "";
             exceptionMessageString = null;
 
 
             *error = 0;
             try
             {
-                // This connection is opened to the subscriber only to read its canonical server
+                // This connection is opened to the publisher only to read its canonical server
                 // name. No login is set, so it uses ServerConnection's default authentication.
                 publisherConn = new Microsoft.SqlServer.Management.Common.ServerConnection(m_szSubscriptionName);
               
@@ -314,12 +314,12 @@ namespace pelsaDexManaged
                     throw new Exception(string.Format("Could not create Server object"));
                 }
                 // Build correct server name
-                subscriber_str = m_srv.NetName;
+                publisher_str = m_srv.NetName;
                 //Check if a default instance then no \ otherwise add \ instanceName to the server name
                 if (!string.IsNullOrEmpty(m_srv.InstanceName))
                 {
-                    subscriber_str = subscriber_str + "\\";
-                    subscriber_str = subscriber_str + m_srv.InstanceName;
+                    publisher_str = publisher_str + "\\";
+                    publisher_str = publisher_str + m_srv.InstanceName;
                 }
 
                 // The cleanup procedure runs on the master server, using the credentials supplied
@@ -357,9 +357,9 @@ namespace pelsaDexManaged
                 TSQLstring = "use sccore";
                 srv.ConnectionContext.ExecuteNonQuery(TSQLstring);
 
-                // Single quotes in the subscriber, database and publication names are doubled so
+                // Single quotes in the publisher, database and publication names are doubled so
                 // each stays one T-SQL string literal, for example O'Neil becomes 'O''Neil'.
-                TSQLstring = "exec sp_subscription_cleanup '" + subscriber_str.Replace("'", "''") + "', '" + m_pwzDBName.Replace("'", "''") + "', '" + szPubName.Replace("'", "''") + "'";
+                TSQLstring = "exec sp_subscription_cleanup '" + publisher_str.Replace("'", "''") + "', '" + m_pwzDBName.Replace("'", "''") + "', '" + szPubName.Replace("'", "''") + "'";
                 srv.ConnectionContext.ExecuteNonQuery(TSQLstring);
 
                 TSQLstring = "go";
