@@ -70,21 +70,18 @@ namespace pelsaDexManaged
 			string exceptionMessageString = null;
 			Exception innerEx = null;
 			exceptionMessageString = msgStr;
-			string text2 = exceptionMessageString;
-			exceptionMessageString = text2 + ex.Message;
+			exceptionMessageString = exceptionMessageString + ex.Message;
 			innerEx = ex.InnerException;
 			if (innerEx != null)
 			{
 				exceptionMessageString = exceptionMessageString + innerEx.Message;
 				while (object.ReferenceEquals(innerEx.InnerException, null) != true)
 				{
-					string text3 = exceptionMessageString;
-					exceptionMessageString = text3 + innerEx.InnerException.Message;
+					exceptionMessageString = exceptionMessageString + innerEx.InnerException.Message;
 					innerEx = innerEx.InnerException;
 				}
 			}
-			string result = exceptionMessageString;
-			return result;
+			return exceptionMessageString;
 		}
 
 		private string BuildExceptionString(SmoException ex, string msgStr)
@@ -92,21 +89,18 @@ namespace pelsaDexManaged
 			string exceptionMessageString = null;
 			Exception innerEx = null;
 			exceptionMessageString = msgStr;
-			string text2 = exceptionMessageString;
-			exceptionMessageString = text2 + ex.Message;
+			exceptionMessageString = exceptionMessageString + ex.Message;
 			innerEx = ex.InnerException;
 			if (innerEx != null)
 			{
 				exceptionMessageString = exceptionMessageString + innerEx.Message;
 				while (object.ReferenceEquals(innerEx.InnerException, null) != true)
 				{
-					string text3 = exceptionMessageString;
-					exceptionMessageString = text3 + innerEx.InnerException.Message;
+					exceptionMessageString = exceptionMessageString + innerEx.InnerException.Message;
 					innerEx = innerEx.InnerException;
 				}
 			}
-			string result = exceptionMessageString;
-			return result;
+			return exceptionMessageString;
 		}
 
 		public scManagedReplication()
@@ -147,7 +141,6 @@ namespace pelsaDexManaged
 		/// </summary>
 		public unsafe string DeleteSubscription([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* pwzDBName, char* szMasterServerName, char* szSubscriptionName, int* error)
 		{
-			bool flag = bUseWindowsAuthenticationMaster;
 			string szDatabaseUIDMaster_str = null;
 			szDatabaseUIDMaster_str = new string(szDatabaseUIDMaster);
 			string szDatabasePWDMaster_str = null;
@@ -163,8 +156,6 @@ namespace pelsaDexManaged
 			string result = null;
 			string messagePrefix = null;
 			TransSubscription transSubscription = null;
-			SmoException ex = null;
-			Exception ex2 = null;
 			*error = 0;
 			try
 			{
@@ -180,10 +171,9 @@ namespace pelsaDexManaged
 				publisherConn = new ServerConnection(m_szMasterServerName);
 				if (publisherConn == null)
 				{
-					object[] args = checked(new object[0]);
-					throw new Exception(string.Format("Could not create ServerConnection object", args));
+					throw new Exception(string.Format("Could not create ServerConnection object"));
 				}
-				if (flag)
+				if (bUseWindowsAuthenticationMaster)
 				{
 					publisherConn.LoginSecure = true;
 				}
@@ -200,8 +190,7 @@ namespace pelsaDexManaged
 				transSubscription = new TransSubscription();
 				if (transSubscription == null)
 				{
-					object[] args2 = checked(new object[0]);
-					throw new Exception(string.Format("Could not create TransSubscription object", args2));
+					throw new Exception(string.Format("Could not create TransSubscription object"));
 				}
 				transSubscription.ConnectionContext = publisherConn;
 				transSubscription.SubscriberName = m_szSubscriptionName;
@@ -216,29 +205,19 @@ namespace pelsaDexManaged
 				}
 				else
 				{
-					object[] array = new object[7];
-					array[0] = szPubName;
-					array[1] = m_szSubscriptionName;
-					array[2] = m_szMasterServerName;
-					array[3] = m_szSubscriptionName;
-					array[4] = szPubName;
-					array[5] = SUBSCRIPTION_DB_NAME;
-					array[6] = m_pwzDBName;
-					throw new Exception(string.Format("The subscription to {0} does not exist on {1} - m_szMasterServerName = {2} - m_szSubscriptionName = {3} - m_szPublicationName = {4} - SUBSCRIPTION_DB_NAME = {5} - m_szDBName = {6}", array));
+					throw new Exception(string.Format("The subscription to {0} does not exist on {1} - m_szMasterServerName = {2} - m_szSubscriptionName = {3} - m_szPublicationName = {4} - SUBSCRIPTION_DB_NAME = {5} - m_szDBName = {6}", szPubName, m_szSubscriptionName, m_szMasterServerName, m_szSubscriptionName, szPubName, SUBSCRIPTION_DB_NAME, m_pwzDBName));
 				}
 			}
-			catch (SmoException ex3)
+			catch (SmoException smoEx)
 			{
-				ex = ex3;
 				messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::DeleteSubscription() : ";
-				result = BuildExceptionString(ex, messagePrefix);
+				result = BuildExceptionString(smoEx, messagePrefix);
 				*error = -1;
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
-				ex2 = ex4;
 				messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::DeleteSubscription() : ";
-				result = BuildExceptionString(ex2, messagePrefix);
+				result = BuildExceptionString(ex, messagePrefix);
 				*error = -2;
 			}
 			finally
@@ -260,7 +239,6 @@ namespace pelsaDexManaged
 		/// </summary>
 		public unsafe string CleanupSubscription([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* pwzDBName, char* szMasterServerName, char* szSubscriptionName, int* error)
 		{
-			bool flag = bUseWindowsAuthenticationMaster;
 			string szDatabaseUIDMaster_str = null;
 			szDatabaseUIDMaster_str = new string(szDatabaseUIDMaster);
 			string szDatabasePWDMaster_str = null;
@@ -279,8 +257,6 @@ namespace pelsaDexManaged
 			string TSQLstring = null;
 			string messagePrefix = null;
 			Server slaveServer = null;
-			SmoException ex = null;
-			Exception ex2 = null;
 			*error = 0;
 			try
 			{
@@ -289,14 +265,12 @@ namespace pelsaDexManaged
 				publisherConn = new ServerConnection(m_szSubscriptionName);
 				if (publisherConn == null)
 				{
-					object[] args = checked(new object[0]);
-					throw new Exception(string.Format("Could not create Master Server Connection object", args));
+					throw new Exception(string.Format("Could not create Master Server Connection object"));
 				}
 				server = new Server(publisherConn);
 				if (server == null)
 				{
-					object[] args2 = checked(new object[0]);
-					throw new Exception(string.Format("Could not create Server object", args2));
+					throw new Exception(string.Format("Could not create Server object"));
 				}
 				// The publisher name is NetName, plus \InstanceName for a named instance, because
 				// this is the form sp_subscription_cleanup is given here.
@@ -309,10 +283,9 @@ namespace pelsaDexManaged
 				slaveServerConn = new ServerConnection(m_szMasterServerName);
 				if (slaveServerConn == null)
 				{
-					object[] args3 = checked(new object[0]);
-					throw new Exception(string.Format("Could not create Slave Server Connection object", args3));
+					throw new Exception(string.Format("Could not create Slave Server Connection object"));
 				}
-				if (flag)
+				if (bUseWindowsAuthenticationMaster)
 				{
 					slaveServerConn.LoginSecure = true;
 				}
@@ -329,8 +302,7 @@ namespace pelsaDexManaged
 				slaveServer = new Server(slaveServerConn);
 				if (slaveServer == null)
 				{
-					object[] args4 = checked(new object[0]);
-					throw new Exception(string.Format("Could not create Slave Server object", args4));
+					throw new Exception(string.Format("Could not create Slave Server object"));
 				}
 				TSQLstring = "use sccore";
 				slaveServer.ConnectionContext.ExecuteNonQuery(TSQLstring);
@@ -342,18 +314,16 @@ namespace pelsaDexManaged
 				TSQLstring = "go";
 				slaveServer.ConnectionContext.ExecuteNonQuery(TSQLstring);
 			}
-			catch (SmoException ex3)
+			catch (SmoException smoEx)
 			{
-				ex = ex3;
 				messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::CleanupSubscription() : ";
-				result = BuildExceptionString(ex, messagePrefix);
+				result = BuildExceptionString(smoEx, messagePrefix);
 				*error = -1;
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
-				ex2 = ex4;
 				messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::CleanupSubscription() : ";
-				result = BuildExceptionString(ex2, messagePrefix);
+				result = BuildExceptionString(ex, messagePrefix);
 				*error = -2;
 			}
 			finally
@@ -378,7 +348,6 @@ namespace pelsaDexManaged
 		/// </summary>
 		public unsafe string GetSubscriptionList([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthentication, char* szDatabaseUID, char* szDatabasePWD, char* szMasterServerName, char* pwzDBName, int* pBufferLength, int* nListCount)
 		{
-			bool bWindowsAuth = bUseWindowsAuthentication;
 			string szMasterServerName_str = null;
 			szMasterServerName_str = new string(szMasterServerName);
 			string szDatabaseUID_str = null;
@@ -397,11 +366,9 @@ namespace pelsaDexManaged
 				publisherConn = new ServerConnection(szMasterServerName_str);
 				if (publisherConn == null)
 				{
-					object[] args = checked(new object[0]);
-					throw new Exception(string.Format("Could not create ServerConnection object", args));
+					throw new Exception(string.Format("Could not create ServerConnection object"));
 				}
-				bool flag = true;
-				if (bWindowsAuth == flag)
+				if (bUseWindowsAuthentication == true)
 				{
 					publisherConn.LoginSecure = true;
 				}
@@ -415,8 +382,7 @@ namespace pelsaDexManaged
 				publication = new TransPublication();
 				if (publication == null)
 				{
-					object[] args2 = checked(new object[0]);
-					throw new Exception(string.Format("Could not create TransPublication object", args2));
+					throw new Exception(string.Format("Could not create TransPublication object"));
 				}
 				publication.Name = szPubName;
 				publication.DatabaseName = PUBLICATION_DB_NAME_G2;
@@ -441,19 +407,17 @@ namespace pelsaDexManaged
 					throw new Exception(string.Format("GetSubscriptionList(): There are no subscriptions in the publication '{0}' on {1}.", szPubName, szMasterServerName_str));
 				}
 			}
-			catch (SmoException ex)
+			catch (SmoException smoEx)
 			{
-				SmoException ex2 = ex;
 				messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionList() : ";
-				result = BuildExceptionString(ex2, messagePrefix);
+				result = BuildExceptionString(smoEx, messagePrefix);
 				*pBufferLength = -1;
 				*nListCount = -1;
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				Exception ex4 = ex3;
 				messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionList() : ";
-				result = BuildExceptionString(ex4, messagePrefix);
+				result = BuildExceptionString(ex, messagePrefix);
 				*pBufferLength = -2;
 				*nListCount = -2;
 			}
@@ -474,7 +438,6 @@ namespace pelsaDexManaged
 		/// </summary>
 		public unsafe string GetSubscriptionStatus([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* szMasterServerName, char* szSlaveServerName, ref SSubscriptionStatusRecord2[] statusrecord, int* elemcount, int* errorvalue)
 		{
-			bool bWindowsAuthMaster = bUseWindowsAuthenticationMaster;
 			string szDatabaseUIDMaster_str = null;
 			szDatabaseUIDMaster_str = new string(szDatabaseUIDMaster);
 			string szDatabasePWDMaster_str = null;
@@ -492,24 +455,19 @@ namespace pelsaDexManaged
 			string messagePrefix = null;
 			DataSet dataSet = null;
 			int i = 0;
-			ApplicationException ex = null;
-			SmoException ex2 = null;
-			Exception ex3 = null;
 			*errorvalue = 0;
 			try
 			{
 				if (string.IsNullOrEmpty(szMasterServerName_str))
 				{
-					object[] args = checked(new object[0]);
-					throw new Exception(string.Format("Master Server name is empty !", args));
+					throw new Exception(string.Format("Master Server name is empty !"));
 				}
 				// *elemcount is the capacity of statusrecord on entry and the number of
 				// subscriptions found on exit. Zero or a negative value is rejected before any
 				// connection is made.
 				if (*elemcount <= 0)
 				{
-					object[] args2 = checked(new object[0]);
-					throw new Exception(string.Format("Elemcount cannot be equal or less than 0.", args2));
+					throw new Exception(string.Format("Elemcount cannot be equal or less than 0."));
 				}
 				// A subscriber name filter is only allowed when one record is requested, because
 				// the filtered match is always written to slot 0.
@@ -520,10 +478,9 @@ namespace pelsaDexManaged
 				serverConnection = new ServerConnection(szMasterServerName_str);
 				if (serverConnection == null)
 				{
-					object[] args3 = checked(new object[0]);
-					throw new Exception(string.Format("Could not create Server Connection object", args3));
+					throw new Exception(string.Format("Could not create Server Connection object"));
 				}
-				if (bWindowsAuthMaster == true)
+				if (bUseWindowsAuthenticationMaster == true)
 				{
 					serverConnection.LoginSecure = true;
 				}
@@ -537,8 +494,7 @@ namespace pelsaDexManaged
 				server = new Server(serverConnection);
 				if (server == null)
 				{
-					object[] args4 = checked(new object[0]);
-					throw new Exception(string.Format("Could not create Server object", args4));
+					throw new Exception(string.Format("Could not create Server object"));
 				}
 				// The publisher name passed to the monitor is built as NetName or
 				// NetName\InstanceName, so a named instance is matched as well as a default one.
@@ -653,13 +609,9 @@ namespace pelsaDexManaged
 							statusrecord[i].mergerunduration = (int)dataRow[22];
 						}
 						statusrecord[i].monitorranking = (int)dataRow[23];
-						// This 16-byte buffer is replaced at once by the array read from the row,
-						// so the record ends up holding the row's byte array whatever its length.
-						statusrecord[i].distributionagentjobid = new byte[16];
 						statusrecord[i].distributionagentjobid = (byte[])dataRow[24];
 						if (statusrecord[i].publication_type == 2)
 						{
-							statusrecord[i].mergeagentjobid = new byte[16];
 							statusrecord[i].mergeagentjobid = (byte[])dataRow[25];
 						}
 						statusrecord[i].distributionagentid = (int)dataRow[26];
@@ -693,25 +645,22 @@ namespace pelsaDexManaged
 					*elemcount = i;
 				}
 			}
-			catch (ApplicationException ex4)
+			catch (ApplicationException applicationEx)
 			{
-				ex = ex4;
 				messagePrefix = "Application Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
-				result = BuildExceptionString(ex, messagePrefix);
+				result = BuildExceptionString(applicationEx, messagePrefix);
 				*errorvalue = -1;
 			}
-			catch (SmoException ex5)
+			catch (SmoException smoEx)
 			{
-				ex2 = ex5;
 				messagePrefix = "SMO Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
-				result = BuildExceptionString(ex2, messagePrefix);
+				result = BuildExceptionString(smoEx, messagePrefix);
 				*errorvalue = -2;
 			}
-			catch (Exception ex6)
+			catch (Exception ex)
 			{
-				ex3 = ex6;
 				messagePrefix = "General Exception from pelsaDexManaged::scManagedReplication::GetSubscriptionStatus() : ";
-				result = BuildExceptionString(ex3, messagePrefix);
+				result = BuildExceptionString(ex, messagePrefix);
 				*errorvalue = -3;
 			}
 			finally
@@ -751,7 +700,7 @@ namespace pelsaDexManaged
 				// above int.MaxValue is capped at uint.MaxValue before allocation.
 				bufferSize = stringLength * 2u + 2u;
 				uint requestSize;
-				if (bufferSize <= 2147483647u)
+				if (bufferSize <= int.MaxValue)
 				{
 					requestSize = bufferSize * 2u;
 				}
@@ -759,7 +708,7 @@ namespace pelsaDexManaged
 				{
 					requestSize = uint.MaxValue;
 				}
-				ptr = (char*)Marshal.AllocHGlobal(new IntPtr((long)requestSize)).ToPointer();
+				ptr = (char*)Marshal.AllocHGlobal(new IntPtr(requestSize)).ToPointer();
 				// The loop uses <= so the terminating zero is copied too.
 				for (uint i = 0u; i <= stringLength; i++)
 				{
@@ -777,22 +726,19 @@ namespace pelsaDexManaged
 		/// </summary>
 		public unsafe string TestReplicationConnection([MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationMaster, char* szDatabaseUIDMaster, char* szDatabasePWDMaster, char* szMasterServerName, [MarshalAs(UnmanagedType.U1)] bool bUseWindowsAuthenticationSlave, char* szSlaveServerName, char* szSlaveServerLogon, char* szSlaveServerPassword, int* errorvalue)
 		{
-			bool flag = bUseWindowsAuthenticationMaster;
 			string szDatabaseUIDMaster_str = null;
 			szDatabaseUIDMaster_str = new string(szDatabaseUIDMaster);
 			string szDatabasePWDMaster_str = null;
 			szDatabasePWDMaster_str = new string(szDatabasePWDMaster);
 			string szMasterServerName_str = null;
 			szMasterServerName_str = new string(szMasterServerName);
-			bool flag2 = bUseWindowsAuthenticationSlave;
 			string szSlaveServerName_str = null;
 			szSlaveServerName_str = new string(szSlaveServerName);
 			string szSlaveServerLogon_str = null;
 			szSlaveServerLogon_str = new string(szSlaveServerName);
 			string szSlaveServerPassword_str = null;
 			szSlaveServerPassword_str = new string(szSlaveServerPassword);
-			string result = null;
-			return result;
+			return null;
 		}
 
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
